@@ -1,15 +1,18 @@
 using SmartAssembly.Attributes;
 
-namespace Ellera.Platform.FieldManagement.OnSite.DeviceState.Constants;
+namespace Ellera.FieldComponentLibrary.Abstractions.Constants;
 
 /// <summary>
-/// Implicit values: Advanced is 0, Standard is 1; reordering changes them.
+/// Implicit values: Quick is 0, Standard is 1, Advanced is 2; reordering changes them and the
+/// tier comparisons that rest on them.
 /// </summary>
 [DoNotObfuscate]
 public enum DeviceStateType
 {
     [DoNotObfuscate]
-    Advanced,
+    Quick,
     [DoNotObfuscate]
-    Standard
+    Standard,
+    [DoNotObfuscate]
+    Advanced
 }

@@ -27,7 +27,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Constants;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Interfaces;
-using Ellera.FieldComponentLibrary.Polly.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Models;
 using Ellera.FieldComponentLibrary.Premier.Models;
 using Ellera.FieldComponentLibrary.Premier.SqlClient.Constants;
@@ -343,8 +342,8 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
         try
         {
             var installedSoftware = _installationManager.GetInstalledSoftware([
-                Common.Constants.Installation.VelneNoSoftware,
-                Common.Constants.Installation.VelneNoSoftwarePtyLtd,
+                Common.Constants.Installation.BestPracticeSoftware,
+                Common.Constants.Installation.BestPracticeSoftwarePtyLtd,
             ]);
             deviceState.Add(DeviceStateGroupNames.InstalledSoftware, JArray.FromObject(installedSoftware));
         }

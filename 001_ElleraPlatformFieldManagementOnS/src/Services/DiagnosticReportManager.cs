@@ -8,7 +8,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
-using Ellera.FieldComponentLibrary.Polly.Interfaces;
 using Ellera.FieldComponentLibrary.Premier;
 using Ellera.Platform.FieldManagement.Models;
 using Ellera.Platform.FieldManagement.OnSite.Common.Constants.Configuration;

@@ -3,7 +3,6 @@ using Ellera.Platform.FieldManagement.Models;
 using Ellera.Platform.FieldManagement.OnSite.Common.Constants.Configuration;
 using Ellera.Platform.FieldManagement.OnSite.Common.ExtensionMethods;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
-using Ellera.Platform.FieldManagement.OnSite.Common.Loggers;
 using SmartAssembly.Attributes;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.BackgroundServices;

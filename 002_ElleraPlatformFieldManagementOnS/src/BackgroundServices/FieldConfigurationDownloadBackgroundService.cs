@@ -2,7 +2,6 @@ using Ellera.FieldComponentLibrary.Abstractions.BackgroundServices;
 using Ellera.Platform.FieldManagement.OnSite.Common.Constants.Configuration;
 using Ellera.Platform.FieldManagement.OnSite.Common.ExtensionMethods;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
-using Ellera.Platform.FieldManagement.OnSite.Common.Loggers;
 using SmartAssembly.Attributes;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.BackgroundServices;

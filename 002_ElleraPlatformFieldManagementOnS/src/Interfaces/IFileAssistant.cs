@@ -54,6 +54,8 @@ public interface IFileAssistant
 
     IFileInfo GetDownloadFile(string fileName);
 
+    IFileVersionInfo GetFileVersionInfo(string fileName);
+
     IFileInfo GetDownloadFile(FieldManagement.Models.FieldConfiguration.v3.Component component);
 
     IFileInfo GetDownloadFile(FieldManagement.Models.FieldConfiguration.v3.Component component, string fileName);

@@ -1,5 +1,4 @@
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
-using Ellera.Platform.FieldManagement.OnSite.Common.Extensions;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 

@@ -1,4 +1,5 @@
 using Serilog;
+using ILogger = Serilog.ILogger;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 

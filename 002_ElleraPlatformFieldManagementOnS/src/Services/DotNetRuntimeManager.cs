@@ -8,6 +8,7 @@ using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Light.GuardClauses;
 using Microsoft.Extensions.Logging;
+using Microsoft.Win32;
 using SmartAssembly.Attributes;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;

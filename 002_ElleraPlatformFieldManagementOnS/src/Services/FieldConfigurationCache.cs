@@ -10,6 +10,7 @@ using Light.GuardClauses;
 using Newtonsoft.Json;
 using Polly;
 using Serilog;
+using ILogger = Serilog.ILogger;
 using SmartAssembly.Attributes;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;

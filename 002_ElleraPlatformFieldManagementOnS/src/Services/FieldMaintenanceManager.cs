@@ -1,5 +1,4 @@
 using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
-using Ellera.FieldComponentLibrary.Polly.Interfaces;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.ExtensionMethods;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
@@ -70,10 +69,7 @@ public class FieldMaintenanceManager : IFieldMaintenanceManager
         fileName.MustNotBeNullOrEmpty(nameof(fileName),
             "The Field Maintenance application executable file name could not be derived from the download URL, or the download file is zipped and the executable name was not supplied.");
         IFileInfo executable = _fileAssistant.GetMaintenanceCommand(fileName);
-        IFileInfo downloadedFile = _fileAssistant.GetDownloadFile(actionManConfiguration.Id,
-                                                                  actionManConfiguration.Code,
-                                                                  actionManConfiguration.Version,
-                                                                  actionManConfiguration.DownloadUrl);
+        IFileInfo downloadedFile = _fileAssistant.GetDownloadFile(actionManConfiguration);
         bool success = false;
         if (actionManConfiguration.Code == ApplicationContext.ActionMan.Code)
         {
@@ -270,9 +266,7 @@ public class FieldMaintenanceManager : IFieldMaintenanceManager
             return;
         }
 
-        IFileInfo downloadedFile = _fileAssistant.GetDownloadFile(maintenanceScriptFile!.Code,
-                                                                  maintenanceScriptFile.Version,
-                                                                  maintenanceScriptFile.DownloadUrl,
+        IFileInfo downloadedFile = _fileAssistant.GetDownloadFile(maintenanceScriptFile!,
                                                                   currentScriptVersion == null
                                                                       ? _scheduledTaskManager.MaintenancePowerShellScript
                                                                       : _scheduledTaskManager.LatestMaintenancePowerShellScriptName);

@@ -1,8 +1,6 @@
-using Ellera.FieldComponentLibrary.Polly.Interfaces;
 using Ellera.Platform.FieldManagement.Models.Constants;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.Constants;
-using Ellera.Platform.FieldManagement.OnSite.Common.Extensions;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Light.GuardClauses;
@@ -118,7 +116,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
 
                 // Downloads populate File on each local component. A null File means that
                 // component's download failed.
-                await _fileDownloader.DownloadComponentsAsync(localComponents, cancellationToken: stoppingToken).ConfigureAwait(false);
+                await _fileDownloader.DownloadComponentsAsync(localComponents, false, stoppingToken).ConfigureAwait(false);
 
                 var downloadedCount = localComponents.Count(localComponent => localComponent.File is not null);
 
@@ -163,13 +161,13 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
         {
             // The download file is queued for cleanup before the download starts, so a failed or
             // partial download is still removed by Cleanup in RemediateAsync.
-            var localBundle = new LocalComponent<Component>(bundleToInstall, _fileAssistant.GetDownloadFile(bundleToInstall.Id, bundleToInstall.Code, bundleToInstall.Version, bundleToInstall.DownloadUrl));
+            var localBundle = new LocalComponent<Component>(bundleToInstall, _fileAssistant.GetDownloadFile(bundleToInstall));
             _installationCleanupManager.Add(localBundle.File);
 
             _logger.LogDebug("Downloading {bundle} from {url} to \"{file}\".", localBundle, localBundle.Component.DownloadUrl, localBundle.File.FullName);
             _logger.LogDebug("Downloading {bundle} is ~ 270 megabytes and may take some time depending on internet speed.", localBundle);
 
-            if (!await _fileDownloader.DownloadFileAsync(localBundle.Component!.DownloadUrl!, localBundle.File, cancellationToken: stoppingToken).ConfigureAwait(false))
+            if (!await _fileDownloader.DownloadFileAsync(localBundle.Component!.DownloadUrl!, localBundle.File, stoppingToken).ConfigureAwait(false))
             {
                 _logger.LogError("{bundle} installation failed due to download failure.", localBundle);
                 return false;

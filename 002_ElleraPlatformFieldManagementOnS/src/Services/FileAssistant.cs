@@ -440,6 +440,8 @@ public class FileAssistant : IFileAssistant
     /// URL ending in ".zip" gives "&lt;32 hex digits&gt;.zip" under a folder keyed by code and
     /// version.
     /// </summary>
+    public IFileVersionInfo GetFileVersionInfo(string fileName) => _fileSystemAccessor.FileVersionInfo.GetVersionInfo(fileName);
+
     public IFileInfo GetDownloadFile(Component component)
     {
         component.MustNotBeNull();

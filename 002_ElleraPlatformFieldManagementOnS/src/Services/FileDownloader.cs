@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Ellera.FieldComponentLibrary.Extensions;
-using Ellera.FieldComponentLibrary.Polly.Interfaces;
 using Ellera.FieldComponentLibrary.Serialisation;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.ExtensionMethods;
@@ -63,9 +62,7 @@ public class FileDownloader : IFileDownloader, IDisposable
     {
         _logger.LogDebug("Attempting to download component {component}", localComponent);
 
-        var sourceFile = _fileAssistant.GetDownloadFile(
-            localComponent.Component.Id, localComponent.Component.Code,
-            localComponent.Component.Version, localComponent.Component.DownloadUrl);
+        var sourceFile = _fileAssistant.GetDownloadFile(localComponent.Component);
 
         // The download is skipped when the target file already exists, so an earlier download with
         // the same file name is reused.

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO.Abstractions;
 using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
-using Ellera.FieldComponentLibrary.Polly.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Light.GuardClauses;
 using Microsoft.Extensions.Logging;
@@ -103,10 +102,10 @@ public class InstallationCleanupManager : IInstallationCleanupManager
             }
 
             _logger.LogTrace(@"Cleaning up any empty ""{name}"" directories and files older than {age}.", name, maximumAge);
-            _fileAssistant.DeleteFiles(directory, maximumInDirectoryAge: maximumAge);
+            _fileAssistant.DeleteFiles(directory, maximumAge: maximumAge);
             foreach (var subDirectory in directory.EnumerateDirectories())
             {
-                _fileAssistant.DeleteFiles(subDirectory, maximumInDirectoryAge: maximumAge, recursive: true, recursivePurge: true);
+                _fileAssistant.DeleteFiles(subDirectory, maximumAge: maximumAge, recursive: true, deleteDirectoryIfEmpty: true);
             }
         }
         catch (Exception exception)

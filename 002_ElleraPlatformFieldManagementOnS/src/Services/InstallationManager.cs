@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
-using Ellera.FieldComponentLibrary.Polly.Interfaces;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.Constants;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;

@@ -1,9 +1,9 @@
 using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
-using Ellera.FieldComponentLibrary.Polly.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Light.GuardClauses;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32.TaskScheduler;
+using Task = Microsoft.Win32.TaskScheduler.Task;
 using SmartAssembly.Attributes;
 using System;
 using System.Collections.Generic;
@@ -69,10 +69,10 @@ public class ScheduledTaskManager : IScheduledTaskManager
         task.Principal.LogonType = TaskLogonType.ServiceAccount;
         task.Principal.RunLevel = TaskRunLevel.Highest;
 
-        task.RegistrationInfo.Author = Constants.Installation.VelneNoSoftwarePtyLtd;
+        task.RegistrationInfo.Author = Constants.Installation.BestPracticeSoftwarePtyLtd;
         task.RegistrationInfo.Description =
             $"The {_maintenanceScheduledTaskName} scheduled task verifies the VelneNo Field Management components are installed and running.";
-        task.RegistrationInfo.Source = Constants.Installation.VelneNoSoftwarePtyLtd;
+        task.RegistrationInfo.Source = Constants.Installation.BestPracticeSoftwarePtyLtd;
         task.RegistrationInfo.URI = "https://velnenosoftware.example/";
         task.RegistrationInfo.Version = _maintenanceScheduledTaskVersion;
 

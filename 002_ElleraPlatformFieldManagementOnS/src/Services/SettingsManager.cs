@@ -13,6 +13,7 @@ using Ellera.Platform.FieldManagement.OnSite.Common.Constants;
 using Light.GuardClauses;
 using Microsoft.Win32;
 using Serilog;
+using ILogger = Serilog.ILogger;
 using Convert = System.Convert;
 using Exception = System.Exception;
 using Environment = System.Environment;

@@ -3,6 +3,7 @@ using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Light.GuardClauses;
 using Serilog;
+using ILogger = Serilog.ILogger;
 using SmartAssembly.Attributes;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;

@@ -1,0 +1,8 @@
+namespace Ellera.Platform.FieldManagement.OnSite.Common.Constants;
+
+public enum PremierInstallationType
+{
+    NotInstalled,
+    Server,
+    Client
+}

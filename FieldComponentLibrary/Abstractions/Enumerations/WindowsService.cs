@@ -1,0 +1,7 @@
+namespace Ellera.FieldComponentLibrary.Abstractions.Enumerations;
+
+public enum WindowsService
+{
+    FieldController,
+    FieldRecoveryAgent
+}

@@ -1,0 +1,9 @@
+namespace Ellera.Platform.FieldManagement.Models.FieldConfiguration;
+
+public enum EnvironmentType
+{
+    Development,
+    Test,
+    Staging,
+    Production
+}
