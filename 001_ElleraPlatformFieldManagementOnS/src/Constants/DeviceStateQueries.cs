@@ -5,6 +5,7 @@ using System.Runtime.Versioning;
 using Ellera.Platform.FieldManagement.OnSite.Common.Constants;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Models;
+using CommandQuery = Ellera.Platform.FieldManagement.OnSite.DeviceState.Models.CommandQuery;
 using Microsoft.Win32;
 
 namespace Ellera.Platform.FieldManagement.OnSite.DeviceState.Constants;

@@ -3,6 +3,7 @@ using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Constants;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Models;
+using CommandQuery = Ellera.Platform.FieldManagement.OnSite.DeviceState.Models.CommandQuery;
 using Light.GuardClauses;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;

@@ -28,6 +28,7 @@ using System.Threading.Tasks;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Constants;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Models;
+using CommandQuery = Ellera.Platform.FieldManagement.OnSite.DeviceState.Models.CommandQuery;
 using Ellera.FieldComponentLibrary.Premier.Models;
 using Ellera.FieldComponentLibrary.Premier.SqlClient.Constants;
 using Ellera.FieldComponentLibrary.Premier.SqlClient.Interfaces;

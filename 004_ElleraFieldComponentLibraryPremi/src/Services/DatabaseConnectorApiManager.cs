@@ -228,7 +228,7 @@ public sealed class DatabaseConnectorApiManager
             // only attaches content when it is non-null.
             userNames ??= Array.Empty<string>();
 
-            return await SendAsync<IEnumerable<string>, DatabaseConnectorStatusMessage>(HttpMethod.Post, "api/v1/credentials/db/generate$", authenticated: true, userNames, cancellationToken).ConfigureAwait(false);
+            return await SendAsync<IEnumerable<string>, DatabaseConnectorStatusMessage>(HttpMethod.Post, "api/v1/credentials/db/generate", authenticated: true, userNames, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -303,7 +303,7 @@ public sealed class DatabaseConnectorApiManager
         var port                         = _premierRegistrySettings.GetBpCredsApiPort();
         var uriBuilder       = new UriBuilder
         {
-            Host   = hostname,
+            Host   = string.IsNullOrWhiteSpace(hostname) ? "localhost" : hostname,
             Path   = relativeUri ?? string.Empty,
             Port   = port,
             Scheme = Uri.UriSchemeHttps
