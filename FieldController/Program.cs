@@ -1,0 +1,16 @@
+using CommandLine;
+using Ellera.Platform.FieldManagement.OnSite.Common.ExtensionMethods;
+using Ellera.Platform.FieldManagement.OnSite.Common.Models;
+using Ellera.Platform.FieldManagement.OnSite.Common.Options;
+using Ellera.Platform.FieldManagement.OnSite.FieldController;
+using Microsoft.Extensions.Hosting;
+
+var options = new Parser(settings => settings.HelpWriter = Console.Error)
+    .ParseArguments<ServiceCommandLineArgumentOptions>(args)
+    .Value ?? new ServiceCommandLineArgumentOptions();
+
+using var stopping = new CancellationTokenSource();
+var builder = Host.CreateDefaultBuilder().UseWindowsService();
+builder.AddStandardLogging(ApplicationContext.FieldController, stopping.Token);
+builder.ConfigureServices((context, services) => services.AddFieldController(context.Configuration, options));
+await builder.Build().RunAsync();
