@@ -10,7 +10,7 @@ var options = new Parser(settings => settings.HelpWriter = Console.Error)
     .Value ?? new ServiceCommandLineArgumentOptions();
 
 using var stopping = new CancellationTokenSource();
-var builder = Host.CreateDefaultBuilder().UseWindowsService();
+var builder = Host.CreateDefaultBuilder().UseContentRoot(AppContext.BaseDirectory).UseWindowsService();
 builder.AddStandardLogging(ApplicationContext.FieldController, stopping.Token);
 builder.ConfigureServices((context, services) => services.AddFieldController(context.Configuration, options));
 await builder.Build().RunAsync();

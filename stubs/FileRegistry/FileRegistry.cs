@@ -35,7 +35,11 @@ public class FileRegistry(string path) : IRegistryService
         });
     }
 
-    private void Save() => File.WriteAllText(path, JsonConvert.SerializeObject(_keys, Formatting.Indented));
+    private void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        File.WriteAllText(path, JsonConvert.SerializeObject(_keys, Formatting.Indented));
+    }
 
     private sealed class Key(FileRegistry registry, string name) : IRegistryKey
     {

@@ -33,19 +33,19 @@ public abstract class TimedBackgroundService<T> : BackgroundService where T : cl
         try
         {
             await Task.Delay(_initialDelay, _timeProvider, stoppingToken);
-            while (!stoppingToken.IsCancellationRequested)
+            for (var tick = 1; !stoppingToken.IsCancellationRequested; tick++)
             {
                 var correlationId = Guid.NewGuid();
                 using (Logger.BeginScope(new Dictionary<string, object> { ["CorrelationId"] = correlationId }))
                 {
-                    Logger.LogDebug("{service} tick {correlationId} started.", typeof(T).Name, correlationId);
+                    Logger.Log(tick == 1 ? LogLevel.Information : LogLevel.Debug, "{service} tick {tick} ({correlationId}) started.", typeof(T).Name, tick, correlationId);
                     try
                     {
                         await ExecuteAsync(correlationId, stoppingToken);
                     }
                     catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
                     {
-                        Logger.LogError(exception, "{service} tick {correlationId} failed.", typeof(T).Name, correlationId);
+                        Logger.LogError(exception, "{service} tick {tick} ({correlationId}) failed.", typeof(T).Name, tick, correlationId);
                     }
                 }
 

@@ -1,0 +1,50 @@
+using Ellera.Platform.FieldManagement.OnSite.Common.BackgroundServices;
+using Ellera.Platform.FieldManagement.OnSite.Common.ExtensionMethods;
+using Ellera.Platform.FieldManagement.OnSite.Common.Models;
+using Ellera.Platform.FieldManagement.OnSite.Common.Options;
+using Ellera.Platform.FieldManagement.OnSite.FieldController;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
+
+public class RegistrationTests
+{
+    /// <summary>
+    /// The host as Program builds it, with its stand-ins in a folder of the test's own.
+    /// </summary>
+    internal static IHost BuildHost(string folder, params string[] arguments)
+    {
+        var options = new CommandLine.Parser().ParseArguments<ServiceCommandLineArgumentOptions>(arguments).Value ?? new ServiceCommandLineArgumentOptions();
+        var builder = Host.CreateDefaultBuilder().UseContentRoot(AppContext.BaseDirectory)
+            .ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["StandIns:RegistryFile"] = Path.Combine(folder, "registry.json"),
+                ["StandIns:SpecialFoldersRoot"] = Path.Combine(folder, "folders")
+            }));
+        builder.AddStandardLogging(ApplicationContext.FieldController, CancellationToken.None);
+        builder.ConfigureServices((context, services) => services.AddFieldController(context.Configuration, options));
+        return builder.Build();
+    }
+
+    [Fact]
+    public void Every_registered_service_and_background_service_resolves_and_the_flags_leave_theirs_out()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        using var host = BuildHost(folder);
+        foreach (var descriptor in new ServiceCollection().AddFieldController(new ConfigurationBuilder().Build(), new ServiceCommandLineArgumentOptions())
+                     .Where(descriptor => descriptor.ServiceType.Namespace?.StartsWith("Ellera") == true && !descriptor.ServiceType.IsGenericTypeDefinition))
+        {
+            Assert.NotNull(host.Services.GetRequiredService(descriptor.ServiceType));
+        }
+
+        Assert.Equal(
+            [typeof(FieldConfigurationDownloadBackgroundService), typeof(DeviceStatusBackgroundService), typeof(FieldMaintenanceRemediationBackgroundService),
+                typeof(UpdateBackgroundService), typeof(WindowsServiceMonitorBackgroundService)],
+            host.Services.GetServices<IHostedService>().Select(service => service.GetType()));
+
+        using var withoutFlagged = BuildHost(folder, "--DoNotUpdate", "--DoNotMonitorServices");
+        Assert.Equal(3, withoutFlagged.Services.GetServices<IHostedService>().Count());
+    }
+}
