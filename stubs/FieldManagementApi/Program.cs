@@ -27,6 +27,9 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls("http://127.0.0.1:5080");
 }
 
+// One "Request starting/finished" pair per request and this server's own lines; not the routing chatter.
+builder.Logging.AddFilter("Microsoft.AspNetCore.Routing", LogLevel.Warning).AddFilter("Microsoft.AspNetCore.Http", LogLevel.Warning);
+
 var settings = builder.Configuration;
 var dataFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(settings["DataFolder"] ?? "data", builder.Environment.ContentRootPath));
 var stateFolder = Path.GetFullPath(settings["StateFolder"] ?? Path.Combine(Path.GetDirectoryName(dataFolder)!, "state"), builder.Environment.ContentRootPath);
@@ -44,7 +47,7 @@ var validation = new TokenValidationParameters
     ValidAudience = Audience,
     IssuerSigningKey = credentials.Key,
     ValidateLifetime = true,
-    ClockSkew = TimeSpan.FromSeconds(30),
+    ClockSkew = TimeSpan.Zero,
 };
 
 var devices = new DeviceStore(Path.Combine(stateFolder, "devices.json"));
@@ -242,7 +245,7 @@ class DeviceStore(string file)
         lock (_gate)
         {
             var device = _devices[id];
-            (device.LastTokenUtc, device.Identifiers, device.Environment) = (DateTimeOffset.UtcNow, identifiers, environment);
+            (device.LastTokenUtc, device.Identifiers, device.Environment) = (DateTimeOffset.UtcNow, identifiers ?? device.Identifiers, environment ?? device.Environment);
             Save();
         }
     }

@@ -157,10 +157,9 @@ public class DeviceIdentifiersManager : IDeviceIdentifiersManager
 
     protected void PopulateFromCimQuery(Dictionary<string, List<string>> results, CimQuery cimQuery)
     {
-        SelectQuery selectQuery = new(cimQuery.Query);
-
         try
         {
+            SelectQuery selectQuery = new(cimQuery.Query);
             using ManagementObjectSearcher managementObjectSearcher = string.IsNullOrEmpty(cimQuery.Scope)
                 ? new ManagementObjectSearcher(selectQuery) : new ManagementObjectSearcher(new ManagementScope(cimQuery.Scope), selectQuery);
             using var managementObjectCollection = managementObjectSearcher.Get();
@@ -200,7 +199,7 @@ public class DeviceIdentifiersManager : IDeviceIdentifiersManager
                 }
             }
         }
-        catch (Exception e) when (e.Message.Contains("Not supported") && selectQuery.QueryString.Contains("MSStorageDriver_FailurePredictStatus"))
+        catch (Exception e) when (e.Message.Contains("Not supported") && cimQuery.Query.Contains("MSStorageDriver_FailurePredictStatus"))
         {
             // handle device with a domain policy preventing this operation (forbidden)
             // expected exception scenario http://stackoverflow.com/a/15094720
@@ -209,7 +208,7 @@ public class DeviceIdentifiersManager : IDeviceIdentifiersManager
         }
         catch (Exception e)
         {
-            _logger.LogTrace(e, "Error obtaining management object properties for '{groupName}' using query '{query}'", cimQuery.GroupName, selectQuery.QueryString);
+            _logger.LogTrace(e, "Error obtaining management object properties for '{groupName}' using query '{query}'", cimQuery.GroupName, cimQuery.Query);
         }
     }
 }
