@@ -18,7 +18,9 @@ using Ellera.Platform.FieldManagement.OnSite.DeviceState.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Polly;
+using Serilog.Extensions.Logging;
 
 namespace Ellera.Platform.FieldManagement.OnSite.FieldController;
 
@@ -72,7 +74,11 @@ public static class FieldControllerServices
             .AddSingleton<IDeviceStateRetriever, DeviceStateRetriever>()
             .AddSingleton<IDotNetInstallationManager, DotNetInstallationManager>()
             .AddSingleton<IDotNetRuntimeManager, DotNetRuntimeManager>()
-            .AddSingleton<IEncryptionKeyManager, EncryptionKeyManager>()
+            // The logger is configured from the encrypted configuration cache, which needs this key
+            // keeper; its own logger therefore writes through Serilog's static logger rather than the
+            // logger factory that is being built.
+            .AddSingleton<IEncryptionKeyManager>(provider => new EncryptionKeyManager(provider.GetRequiredService<ICryptor>(),
+                provider.GetRequiredService<ISettingsManager>(), new SerilogLoggerFactory().CreateLogger<EncryptionKeyManager>()))
             .AddSingleton<IEventLogEntryExtractor, EventLogEntryExtractor>()
             .AddSingleton<FieldControllerExecutionContext>()
             .AddSingleton<IExecutionContextUpdateService, ExecutionContextUpdateService>()

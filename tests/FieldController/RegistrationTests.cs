@@ -16,6 +16,7 @@ public class RegistrationTests
     /// </summary>
     internal static IHost BuildHost(string folder, params string[] arguments)
     {
+        Environment.SetEnvironmentVariable("FIELD_DPAPI_KEY_FILE", Path.Combine(Path.GetTempPath(), "field-controller-tests-dpapi.key"));
         var options = new CommandLine.Parser().ParseArguments<ServiceCommandLineArgumentOptions>(arguments).Value ?? new ServiceCommandLineArgumentOptions();
         var builder = Host.CreateDefaultBuilder().UseContentRoot(AppContext.BaseDirectory)
             .ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string?>

@@ -1,0 +1,102 @@
+using System.IdentityModel.Tokens.Jwt;
+using HttpStatusCode = System.Net.HttpStatusCode;
+using System.Security.Authentication;
+using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
+using Ellera.Platform.FieldManagement.OnSite.Common.Caches;
+using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
+using Ellera.Platform.FieldManagement.OnSite.Common.Models;
+using Ellera.Platform.FieldManagement.OnSite.Common.Options;
+using Ellera.Platform.FieldManagement.OnSite.Common.Services;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using Microsoft.Extensions.Time.Testing;
+using Moq;
+
+namespace Ellera.Platform.FieldManagement.OnSite.Tests.Common;
+
+public class CloudRuleTests
+{
+    private static FieldConfiguration Configuration(string? apiBaseUrl) => new() { Options = { FieldManagementApiBaseUrl = apiBaseUrl } };
+
+    private static (FieldConfigurationManager Manager, Mock<IFieldManagementApiManager> Api, Mock<IFieldConfigurationCache> Cache, Mock<IFileDownloader> Downloader)
+        CreateManager(FieldConfiguration? cached)
+    {
+        var api = new Mock<IFieldManagementApiManager>();
+        var cache = new Mock<IFieldConfigurationCache>();
+        cache.Setup(c => c.GetCachedFieldConfigurationAsync(It.IsAny<CancellationToken>())).ReturnsAsync(cached);
+        cache.Setup(c => c.AreConfigurationsIdentical(It.IsAny<FieldConfiguration>(), It.IsAny<FieldConfiguration>()))
+            .Returns((FieldConfiguration a, FieldConfiguration b) => new FieldConfigurationCache(Mock.Of<Ellera.FieldComponentLibrary.Abstractions.Interfaces.ICryptor>(),
+                Mock.Of<Ellera.FieldComponentLibrary.Abstractions.Interfaces.IDirectoryRetriever>(), Polly.Policy.NoOp(), new System.IO.Abstractions.FileSystem()).AreConfigurationsIdentical(a, b));
+        var downloader = new Mock<IFileDownloader>();
+        var manager = new FieldConfigurationManager(cache.Object, () => downloader.Object, api.Object, new LazyConfigurationProvider<FieldConfiguration>(),
+            Mock.Of<ILoggerConfigurator>(), NullLogger<FieldConfigurationManager>.Instance, ApplicationContext.FieldController,
+            new LazyConfigurationProvider<List<ConfigurationSetting>>(), new NullConfigurationStoreSettingsUpdate(NullLogger<NullConfigurationStoreSettingsUpdate>.Instance));
+        return (manager, api, cache, downloader);
+    }
+
+    [Fact]
+    public async Task The_configuration_comes_from_the_api_then_a_cache_that_names_the_api_then_the_default_download()
+    {
+        var (manager, api, cache, downloader) = CreateManager(Configuration("http://api/"));
+        await manager.DownloadAsync(CancellationToken.None);
+        downloader.Verify(d => d.DownloadFieldConfigurationAsync(It.IsAny<CancellationToken>()), Times.Never);
+        cache.Verify(c => c.StoreCachedFieldConfigurationAsync(It.IsAny<FieldConfiguration>(), It.IsAny<CancellationToken>()), Times.Never);
+
+        (manager, api, cache, downloader) = CreateManager(Configuration(null));
+        var fromDefault = Configuration("http://default/");
+        downloader.Setup(d => d.DownloadFieldConfigurationAsync(It.IsAny<CancellationToken>())).ReturnsAsync(fromDefault);
+        await manager.DownloadAsync(CancellationToken.None);
+        api.Verify(a => a.GetFieldConfigurationAsync(It.IsAny<CancellationToken>()), Times.Exactly(2));
+        cache.Verify(c => c.StoreCachedFieldConfigurationAsync(fromDefault, It.IsAny<CancellationToken>()));
+
+        (manager, api, cache, downloader) = CreateManager(Configuration("http://api/"));
+        var fromApi = Configuration("http://api/");
+        fromApi.CurrentComponents.Add(new Component { Code = "New" });
+        api.Setup(a => a.GetFieldConfigurationAsync(It.IsAny<CancellationToken>())).ReturnsAsync(fromApi);
+        await manager.DownloadAsync(CancellationToken.None);
+        cache.Verify(c => c.StoreCachedFieldConfigurationAsync(fromApi, It.IsAny<CancellationToken>()));
+    }
+
+    private static (AuthenticationManager Manager, Mock<ISettingsManager> Settings, FakeTimeProvider Time, Func<int> Requests) CreateAuthentication(
+        params HttpResponseMessage[] responses)
+    {
+        var requests = 0;
+        var factory = new Mock<IHttpClientFactory>();
+        factory.Setup(f => f.CreateClient(It.IsAny<string>())).Returns(() => new HttpClient(new Handler(() => responses[requests++])));
+        var settings = new Mock<ISettingsManager>();
+        var secrets = new Mock<IDeviceSecretManager>();
+        secrets.Setup(s => s.RetrieveDeviceSecretAsync(It.IsAny<CancellationToken>())).ReturnsAsync("secret");
+        var identifiers = new Mock<IDeviceIdentifiersManager>();
+        identifiers.Setup(i => i.GetIdentifiers(true)).Returns([]);
+        var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var options = Options.Create(new AuthTokenHandlerOptions());
+        var manager = new AuthenticationManager(options, settings.Object, factory.Object, NullLogger<AuthenticationManager>.Instance, secrets.Object,
+            new AccessTokenCache(options, time), identifiers.Object, Mock.Of<IPerformanceMetrics>(), time, Mock.Of<IExecutionContextUpdateService>(),
+            new AuthenticationStatus(time, options));
+        return (manager, settings, time, () => requests);
+    }
+
+    [Fact]
+    public async Task A_conflict_clears_the_connector_id_and_unavailable_holds_requests_back_until_retry_after()
+    {
+        var (manager, settings, _, _) = CreateAuthentication(new HttpResponseMessage(HttpStatusCode.Conflict) { Content = new StringContent("taken") });
+        await Assert.ThrowsAsync<AuthenticationException>(() => manager.GetAccessTokenAsync("http://api/", CancellationToken.None));
+        settings.Verify(s => s.ClearCloudConnectorId());
+
+        var unavailable = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { Content = new StringContent("busy"), Headers = { RetryAfter = new(TimeSpan.FromMinutes(5)) } };
+        var token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(expires: DateTime.UtcNow.AddHours(1)));
+        var (backedOff, _, time, requests) = CreateAuthentication(unavailable,
+            new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($$"""{"token":"{{token}}","deviceSecret":"secret"}""") });
+        await Assert.ThrowsAsync<AuthenticationException>(() => backedOff.GetAccessTokenAsync("http://api/", CancellationToken.None));
+        time.Advance(TimeSpan.FromMinutes(4));
+        await Assert.ThrowsAsync<Exception>(() => backedOff.GetAccessTokenAsync("http://api/", CancellationToken.None));
+        Assert.Equal(1, requests());
+        time.Advance(TimeSpan.FromMinutes(2));
+        Assert.Equal(token, await backedOff.GetAccessTokenAsync("http://api/", CancellationToken.None));
+    }
+
+    private sealed class Handler(Func<HttpResponseMessage> respond) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) => Task.FromResult(respond());
+    }
+}
