@@ -20,7 +20,7 @@ public class FileRegistry(string path) : IRegistryService
         lock (_lock)
         {
             _keys = File.Exists(path)
-                ? new(JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, JToken>>>(File.ReadAllText(path))!
+                ? new(JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, JToken>>>(File.ReadAllText(path), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!
                     .ToDictionary(pair => pair.Key, pair => new Dictionary<string, JToken>(pair.Value, StringComparer.OrdinalIgnoreCase)), StringComparer.OrdinalIgnoreCase)
                 : new(StringComparer.OrdinalIgnoreCase);
         }

@@ -61,6 +61,7 @@ public class CloudJobTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
         var folder = NewDevice(cloud.ConfigurationUrl);
         using var host = RegistrationTests.BuildHost(folder);
         await host.Services.GetRequiredService<IFieldConfigurationManager>().DownloadAsync(CancellationToken.None);
+        Assert.NotNull(await host.Services.GetRequiredService<IAuthenticationManager>().GetAccessTokenAsync(cloud.Server.BaseUrl, CancellationToken.None));
         await host.Services.GetRequiredService<IDeviceSecretManager>().StoreDeviceSecretAsync("not the secret", CancellationToken.None);
 
         await Assert.ThrowsAsync<AuthenticationException>(() => host.Services.GetRequiredService<IAuthenticationManager>()

@@ -14,10 +14,10 @@ public class RegistrationTests
     /// <summary>
     /// The host as Program builds it, with its stand-ins in a folder of the test's own.
     /// </summary>
-    internal static IHost BuildHost(string folder, params string[] arguments)
+    internal static IHost BuildHost(string folder, string[]? arguments = null, Action<IServiceCollection>? configure = null)
     {
         Environment.SetEnvironmentVariable("FIELD_DPAPI_KEY_FILE", Path.Combine(Path.GetTempPath(), "field-controller-tests-dpapi.key"));
-        var options = new CommandLine.Parser().ParseArguments<ServiceCommandLineArgumentOptions>(arguments).Value ?? new ServiceCommandLineArgumentOptions();
+        var options = new CommandLine.Parser().ParseArguments<ServiceCommandLineArgumentOptions>(arguments ?? []).Value ?? new ServiceCommandLineArgumentOptions();
         var builder = Host.CreateDefaultBuilder().UseContentRoot(AppContext.BaseDirectory)
             .ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string?>
             {
@@ -25,7 +25,7 @@ public class RegistrationTests
                 ["StandIns:SpecialFoldersRoot"] = Path.Combine(folder, "folders")
             }));
         builder.AddStandardLogging(ApplicationContext.FieldController, CancellationToken.None);
-        builder.ConfigureServices((context, services) => services.AddFieldController(context.Configuration, options));
+        builder.ConfigureServices((context, services) => (configure ?? (_ => { }))(services.AddFieldController(context.Configuration, options)));
         return builder.Build();
     }
 
@@ -45,7 +45,7 @@ public class RegistrationTests
                 typeof(UpdateBackgroundService), typeof(WindowsServiceMonitorBackgroundService)],
             host.Services.GetServices<IHostedService>().Select(service => service.GetType()));
 
-        using var withoutFlagged = BuildHost(folder, "--DoNotUpdate", "--DoNotMonitorServices");
+        using var withoutFlagged = BuildHost(folder, ["--DoNotUpdate", "--DoNotMonitorServices"]);
         Assert.Equal(3, withoutFlagged.Services.GetServices<IHostedService>().Count());
     }
 }

@@ -297,8 +297,9 @@ public abstract class BaseReportManager
             // the command fails.
             var group = PopulateGroups(report, commandQuery.GroupName);
 
-            var result = await RunCommandAsync(report, _powerShell, $"-Command {commandQuery.Command} {commandQuery.Arguments}".Trim(), commandQuery.GroupName, commandQuery.Separator, stoppingToken: stoppingToken).ConfigureAwait(false);
-            // The first output line is skipped. In each remaining line the first word is the name
+            var result = await RunCommandAsync(report, _powerShell, $"-Command {commandQuery.Command} {commandQuery.Arguments}".Trim(), commandQuery.GroupName, commandQuery.Separator, removeEmptyEntries: false, stoppingToken: stoppingToken).ConfigureAwait(false);
+            // The first output line, which PowerShell leaves blank, is skipped, and so are the other
+            // empty lines. In each remaining line the first word is the name
             // and the second word is the value. Further words are dropped, and a line with only
             // one word stores a null value.
             for (var i = 1; i < result.Length; i++)

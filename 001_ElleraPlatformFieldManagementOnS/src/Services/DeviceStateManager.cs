@@ -376,10 +376,10 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
 
             certStore.Open(OpenFlags.ReadOnly);
             // FindBySubjectName matches on a substring, and validOnly is false, so expired or
-            // untrusted certificates are included. Only subjects starting with "general." are
-            // kept, and the one with the latest NotAfter is chosen.
+            // untrusted certificates are included. Only certificates whose simple name starts with
+            // "general." are kept, and the one with the latest NotAfter is chosen.
             var nashCert = certStore.Certificates.Find(X509FindType.FindBySubjectName, ".id.electronichealth.net.au",
-                    false).Where(cert => cert.Subject.StartsWith("general."))
+                    false).Where(cert => cert.GetNameInfo(X509NameType.SimpleName, false).StartsWith("general."))
                 .OrderByDescending(cert => cert.NotAfter).FirstOrDefault();
 
             var nashCertificateGroup =
@@ -620,7 +620,7 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
         try
         {
             using IRegistryKey hklm = Registry.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-            var baseKey = @"SOFTWARE\VelneNo Cloud\Connector\OneTimeActionLog";
+            var baseKey = Common.Constants.RegistryKeys.OneTimeActionsLog;
             using var key = hklm.OpenSubKey(baseKey);
             var subKeyNames = key?.GetSubKeyNames();
 
@@ -634,7 +634,7 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
 
             foreach (var subKeyName in subKeyNames)
             {
-                var registryQuery = new RegistryQuery($"{Common.Constants.RegistryKeys.CloudConnector}\\OneTimeActionLog\\{subKeyName}",
+                var registryQuery = new RegistryQuery($"{Common.Constants.RegistryKeys.OneTimeActionsLog}\\{subKeyName}",
                     keySubKeyNames, RegistryView.Default,
                     RegistryHive.LocalMachine, new[] { DeviceStateGroupNames.OneTimeActionLogs, subKeyName });
                 PopulateRegistryQuery(deviceState, registryQuery, false, true, true);
@@ -779,13 +779,13 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
                 {
                     // A failure for one user is recorded with that subkey name and the loop moves
                     // on to the next user.
-                    PopulateError(deviceState, e, DeviceStateGroupNames.PremRegistryUser, subKeyName);
+                    PopulateError(deviceState, e, DeviceStateGroupNames.TextScaling, subKeyName);
                 }
             }
         }
         catch (Exception e)
         {
-            PopulateError(deviceState, e, DeviceStateGroupNames.PremRegistryUser);
+            PopulateError(deviceState, e, DeviceStateGroupNames.TextScaling);
         }
     }
 

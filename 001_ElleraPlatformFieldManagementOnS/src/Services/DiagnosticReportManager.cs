@@ -215,21 +215,21 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
 
             var cdnConfigEndpoint = new JObject
             {
-                { DiagnosticReportGroupNames.Uri, SettingsManager.FieldConfigurationUrl },
+                { DiagnosticReportGroupNames.Uri, SettingsManager.GetFieldConfigurationUrl() },
             };
 
             cdnConfigRequest.Add(DiagnosticReportGroupNames.Endpoint, cdnConfigEndpoint);
 
             // Ping and DNS failures are recorded and swallowed inside those helpers, so the
             // download check still runs.
-            await PopulateFromPingAsync(diagnosticReport, SettingsManager.FieldConfigurationUrl, cdnConfigEndpoint, DiagnosticReportGroupNames.CDNConfigRequest, stoppingToken).ConfigureAwait(false);
-            await PopulateFromIpAddressAsync(diagnosticReport, SettingsManager.FieldConfigurationUrl, cdnConfigEndpoint, DiagnosticReportGroupNames.CDNConfigRequest, stoppingToken).ConfigureAwait(false);
+            await PopulateFromPingAsync(diagnosticReport, SettingsManager.GetFieldConfigurationUrl(), cdnConfigEndpoint, DiagnosticReportGroupNames.CDNConfigRequest, stoppingToken).ConfigureAwait(false);
+            await PopulateFromIpAddressAsync(diagnosticReport, SettingsManager.GetFieldConfigurationUrl(), cdnConfigEndpoint, DiagnosticReportGroupNames.CDNConfigRequest, stoppingToken).ConfigureAwait(false);
 
             try
             {
                 if (Logger.IsEnabled(LogLevel.Trace))
                 {
-                    Logger.LogTrace("Downloading field configuration from {url}.", SettingsManager.FieldConfigurationUrl);
+                    Logger.LogTrace("Downloading field configuration from {url}.", SettingsManager.GetFieldConfigurationUrl());
                 }
 
                 var response = await _fileDownloader.CheckFieldConfigurationHealthAsync(stoppingToken).ConfigureAwait(false);
@@ -271,7 +271,7 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
             {
                 if (Logger.IsEnabled(LogLevel.Trace))
                 {
-                    Logger.LogTrace("Downloading field configuration from {url}.", SettingsManager.FieldConfigurationUrl);
+                    Logger.LogTrace("Downloading field configuration from {url}.", SettingsManager.GetFieldConfigurationUrl());
                 }
 
                 var fieldConfiguration = await _fileDownloader.DownloadFieldConfigurationAsync(stoppingToken).ConfigureAwait(false);

@@ -10,4 +10,6 @@ public class DotNetRuntime
     public Version? Version { get; set; }
 
     public string? Directory { get; set; }
+
+    public override string ToString() => $"{Name} {Version} [{Directory}]";
 }

@@ -43,5 +43,13 @@ public class LocalComponent<T>(T component, IFileInfo? file = null) where T : Co
 
     public override string ToString() => Component.ToString();
 
+    /// <summary>
+    /// Two local components are the same when they stand for the same component, so that an install
+    /// list holds each component once.
+    /// </summary>
+    public override bool Equals(object? obj) => obj is LocalComponent<T> other && ReferenceEquals(Component, other.Component);
+
+    public override int GetHashCode() => Component.GetHashCode();
+
     private static bool IsWithin(DateTime now, DateTime? start, DateTime? end) => (start is null || start <= now) && (end is null || now <= end);
 }

@@ -585,10 +585,10 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 _environmentInformationRetriever.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32
             );
 
-            var serviceImagePathRegistryPath = "SYSTEM\\CurrentControlSet\\Services\\" + softwarePackageCode + "\\ImagePath";
-            // The default of string.Empty means a missing value normally arrives as an empty
-            // string, so the emptiness check below is the one that actually rejects it.
-            object? serviceImagePath = localMachine.GetValue(serviceImagePathRegistryPath, string.Empty);
+            using IRegistryKey? serviceKey = localMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + softwarePackageCode);
+            // A missing service key or ImagePath value gives null or an empty string, and both are
+            // rejected below.
+            object? serviceImagePath = serviceKey?.GetValue("ImagePath", string.Empty);
 
             if (serviceImagePath == null)
             {

@@ -98,7 +98,7 @@ public class UpdateManager : IUpdateManager
     {
         var componentsToDownload = await _installationManager
             .GetComponentsToBeDownloadedAsync(
-                _serviceCheckConfiguration.WindowsServicePerformingTheCheck.ToString(),
+                _serviceCheckConfiguration.WindowsServicePerformingTheCheck.ToServiceName(),
                 fieldConfiguration,
                 cancellationToken
             )
@@ -129,7 +129,7 @@ public class UpdateManager : IUpdateManager
         {
             var componentsToInstall = await _installationManager
                 .GetComponentsToBeInstalledAsync(
-                    _serviceCheckConfiguration.WindowsServicePerformingTheCheck.ToString(),
+                    _serviceCheckConfiguration.WindowsServicePerformingTheCheck.ToServiceName(),
                     fieldConfiguration,
                     cancellationToken
                 )
