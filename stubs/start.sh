@@ -2,7 +2,8 @@
 # Starts the Field Controller here, off Windows, with its stand-ins: the cloud stand-in on
 # 127.0.0.1:5080, the database connector stand-in on 127.0.0.1:49189, and the state of the registry, service control manager, Task Scheduler and DPAPI
 # stand-ins in a run folder (default run/, seeded from stubs/seed on first use). Arguments go to the
-# program (--DoNotUpdate, --DoNotMonitorServices). Ctrl-C stops them all.
+# program (--DoNotUpdate, --DoNotMonitorServices). With EXAMPLE=Reports the reports example runs in
+# the program's place. Ctrl-C stops them all.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=$(mkdir -p "${RUN_FOLDER:-$root/run}" && cd "${RUN_FOLDER:-$root/run}" && pwd)
@@ -15,5 +16,12 @@ dotnet build "$root/FieldController.sln" -v q -nologo
 dotnet run --no-build --project "$root/stubs/FieldManagementApi" -- --urls http://127.0.0.1:5080 --StateFolder "$run/cloud" &
 dotnet run --no-build --project "$root/stubs/DatabaseConnector" -- --urls https://127.0.0.1:49189 --StateFile "$run/database-connector.json" &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
+for port in 5080 49189; do
+  until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do sleep 0.5; done
+done
 cd "$run"
-dotnet "$root/FieldController/bin/Debug/net10.0/Ellera.Platform.FieldManagement.OnSite.FieldController.dll" "$@"
+if [ -n "${EXAMPLE:-}" ]; then
+  dotnet "$root/examples/$EXAMPLE/bin/Debug/net10.0/$EXAMPLE.dll" "$@"
+else
+  dotnet "$root/FieldController/bin/Debug/net10.0/Ellera.Platform.FieldManagement.OnSite.FieldController.dll" "$@"
+fi
