@@ -10,7 +10,8 @@ using Newtonsoft.Json.Linq;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Tests.Update;
 
-public class UpdateJobTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
+[Collection(Monitor.WindowsStandIns.Name)]
+public class UpdateJobTests(CloudStandIn cloud)
 {
     internal static string Uninstall => @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 

@@ -29,7 +29,7 @@ internal static class DiagnosticReportQueries
     internal static readonly List<CommandQuery> CommandQueries = new()
     {
         new CommandQuery(CommandQueryType.PowerShellFormattedList, "Get-NetFirewallPortFilter", "| Where-Object { $_.LocalPort -eq 443 } | Get-NetFirewallRule | Where-Object { $_.Enabled -eq 1 } | Format-List -Property Name, Description, Enabled, Direction, Action, Profile, Status", DiagnosticReportGroupNames.HttpsFirewallRules, "\n"),
-        new CommandQuery(CommandQueryType.PowerShellFormattedList, "Get-ScheduledTaskInfo", "-TaskName '\\Best Practice\\Bp Background Maintenance' -ErrorAction SilentlyContinue | Format-List -Property LastRunTime, LastTaskResult, NextRunTime, NumberOfMissedRuns, TaskName", DiagnosticReportGroupNames.ScheduledTask, "\n")
+        new CommandQuery(CommandQueryType.PowerShellFormattedList, "Get-ScheduledTaskInfo", "-TaskName '\\VelneNo\\Jallevio Background Maintenance' -ErrorAction SilentlyContinue | Format-List -Property LastRunTime, LastTaskResult, NextRunTime, NumberOfMissedRuns, TaskName", DiagnosticReportGroupNames.ScheduledTask, "\n")
     };
 
     /// <summary>

@@ -1,3 +1,4 @@
+using Ellera.FieldComponentLibrary.Extensions.FieldManagement;
 using Ellera.Platform.FieldManagement.Models.Constants;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.Constants;
@@ -106,7 +107,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
 
                 // An empty list means every component for this service already matches the
                 // configuration, which counts as success.
-                var localComponents = await _installationManager.GetComponentsToBeInstalledAsync(windowsService.ToString(), _cachedFieldConfiguration, stoppingToken).ConfigureAwait(false);
+                var localComponents = await _installationManager.GetComponentsToBeInstalledAsync(windowsService.ToServiceName(), _cachedFieldConfiguration, stoppingToken).ConfigureAwait(false);
 
                 if (localComponents.Count == 0)
                 {
@@ -531,7 +532,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 }
                 catch (Exception exception)
                 {
-                    _logger.LogDebug(exception, "Could not start the \"{service}\" service.", ApplicationContext.FieldRecoveryAgent.Name);
+                    _logger.LogDebug(exception, "Could not start the \"{service}\" service.", ApplicationContext.FieldController.Name);
                     result = false;
                 }
 
@@ -548,7 +549,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 }
                 catch (Exception exception)
                 {
-                    _logger.LogDebug(exception, "Could not start the \"{service}\" service.", ApplicationContext.FieldController.Name);
+                    _logger.LogDebug(exception, "Could not start the \"{service}\" service.", ApplicationContext.FieldRecoveryAgent.Name);
                     result = false;
                 }
 
@@ -604,7 +605,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 }
                 catch (Exception exception)
                 {
-                    _logger.LogDebug(exception, "Could not stop the \"{service}\" service.", ApplicationContext.FieldRecoveryAgent.Name);
+                    _logger.LogDebug(exception, "Could not stop the \"{service}\" service.", ApplicationContext.FieldController.Name);
                     result = false;
                 }
 
@@ -619,7 +620,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 }
                 catch (Exception exception)
                 {
-                    _logger.LogDebug(exception, "Could not stop the \"{service}\" service.", ApplicationContext.FieldController.Name);
+                    _logger.LogDebug(exception, "Could not stop the \"{service}\" service.", ApplicationContext.FieldRecoveryAgent.Name);
                     result = false;
                 }
 

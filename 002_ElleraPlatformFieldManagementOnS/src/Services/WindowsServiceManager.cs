@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
 using Ellera.FieldComponentLibrary.Abstractions.Enumerations;
+using Ellera.FieldComponentLibrary.Extensions.FieldManagement;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Light.GuardClauses;
@@ -53,7 +54,7 @@ public class WindowsServiceManager : IWindowsServiceManager
             return true;
         }
 
-        var serviceToStartName = windowsServiceToStart.ToString();
+        var serviceToStartName = windowsServiceToStart.ToServiceName();
 
         if (!await _lockFileManager.CanBeLockedAsync(thisWindowsService, null, isUpdating).ConfigureAwait(false))
         {
@@ -117,7 +118,7 @@ public class WindowsServiceManager : IWindowsServiceManager
             return true;
         }
 
-        using var serviceController = _serviceProviderWrapper.GetService(windowsServiceToStop.ToString());
+        using var serviceController = _serviceProviderWrapper.GetService(windowsServiceToStop.ToServiceName());
         if (serviceController == null)
         {
             _logger.LogDebug("No Windows service with the name {service} could be found in the Service Control Manager.", windowsServiceToStop);
