@@ -12,14 +12,17 @@ namespace Ellera.Platform.FieldManagement.OnSite.Tests.Common;
 
 public class CloudJobTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
 {
-    internal static string NewDevice(string configurationUrl)
+    /// <summary>
+    /// A device whose registry points it at the cloud stand-in, with any further keys merged in.
+    /// </summary>
+    internal static string NewDevice(string configurationUrl, JObject? keys = null)
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(folder, "registry.json"), new JObject
+        var registry = new JObject
         {
             [@"HKEY_LOCAL_MACHINE\SOFTWARE\Best Practice Cloud\Connector"] = new JObject { ["FieldConfigurationFileLocation"] = configurationUrl }
-        }.ToString());
-        return folder;
+        };
+        registry.Merge(keys);
+        return RegistrationTests.DeviceFolder(registry);
     }
 
     internal static Task TickAsync<T>(IHost host) where T : class =>

@@ -40,18 +40,16 @@ public class ReportJobTests(ReportStandIns standIns) : IClassFixture<ReportStand
     /// </summary>
     private string NewDevice()
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(folder, "registry.json"), new JObject
+        return Common.CloudJobTests.NewDevice(standIns.Cloud.ConfigurationUrl, new JObject
         {
-            [Software + @"Best Practice Cloud\Connector"] = new JObject { ["FieldConfigurationFileLocation"] = standIns.Cloud.ConfigurationUrl, ["InstallTrigger"] = "Installer" },
+            [Software + @"Best Practice Cloud\Connector"] = new JObject { ["InstallTrigger"] = "Installer" },
             [Software + @"Best Practice Cloud\Connector\OneTimeActionLog\6f1c2a9e-4b7d-4c1e-9a53-2d8e0f7b1c44"] = new JObject { ["Executable"] = "ActionMan.exe", ["ExitCode"] = "0" },
             [Software + @"Microsoft\Cryptography"] = new JObject { ["MachineGuid"] = "3f2b8c1d-5e6a-4b7c-8d9e-0a1b2c3d4e5f" },
             [Software + @"Microsoft\Windows\CurrentVersion\Internet Settings"] = new JObject { ["ProxyServer"] = "proxy.practice.local:8080" },
             [Premier + "Database"] = new JObject { ["ServerList"] = "127.0.0.1|localhost" },
             [Premier + @"Database\Config"] = new JObject { ["BpCredsApiPort"] = new Uri(standIns.Connector.BaseUrl).Port.ToString() },
             [Premier + @"Database\Config\127.0.0.1"] = new JObject { ["BpCredsApiHostName"] = "127.0.0.1" }
-        }.ToString());
-        return folder;
+        });
     }
 
     [Fact]

@@ -62,12 +62,11 @@ public class ReportRuleTests
     [Fact]
     public void Registry_groups_at_one_path_merge_and_the_flags_decide_what_a_missing_key_leaves()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "registry.json");
-        File.WriteAllText(file, new JObject
+        var file = Path.Combine(RegistrationTests.DeviceFolder(new JObject
         {
             [@"HKEY_LOCAL_MACHINE\SOFTWARE\One"] = new JObject { ["A"] = "a", ["Number"] = 7 },
             [@"HKEY_LOCAL_MACHINE\SOFTWARE\Two"] = new JObject { ["B"] = "b" }
-        }.ToString());
+        }), "registry.json");
         var probe = new Probe(new Stubs.FileRegistry.FileRegistry(file));
 
         probe.Read(true, true, true,

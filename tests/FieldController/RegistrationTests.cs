@@ -6,11 +6,22 @@ using Ellera.Platform.FieldManagement.OnSite.FieldController;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
 
 public class RegistrationTests
 {
+    /// <summary>
+    /// A folder of the test's own whose registry stand-in file holds the given keys.
+    /// </summary>
+    internal static string DeviceFolder(JObject registry)
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(folder, "registry.json"), registry.ToString());
+        return folder;
+    }
+
     /// <summary>
     /// The host as Program builds it, with its stand-ins in a folder of the test's own.
     /// </summary>

@@ -18,13 +18,13 @@ public class UpdateJobTests(CloudStandIn cloud)
     [Fact]
     public async Task A_newer_component_is_downloaded_checked_and_refused_under_the_lock_a_future_one_only_downloaded_and_an_action_due_fetches_ActionMan()
     {
-        var folder = CloudJobTests.NewDevice(cloud.ConfigurationUrl);
-        var registry = JObject.Parse(File.ReadAllText(Path.Combine(folder, "registry.json")));
-        registry[Uninstall + @"\{6B0F3A52-6E1B-4C8E-9B2D-0A7C5E4F3D21}"] = new JObject
+        var folder = CloudJobTests.NewDevice(cloud.ConfigurationUrl, new JObject
         {
-            ["DisplayName"] = "Fabrikam Field Recovery Agent", ["DisplayVersion"] = "1.0.0.0", ["Publisher"] = "Contoso Software Pty Ltd"
-        };
-        File.WriteAllText(Path.Combine(folder, "registry.json"), registry.ToString());
+            [Uninstall + @"\{6B0F3A52-6E1B-4C8E-9B2D-0A7C5E4F3D21}"] = new JObject
+            {
+                ["DisplayName"] = "Fabrikam Field Recovery Agent", ["DisplayVersion"] = "1.0.0.0", ["Publisher"] = "Contoso Software Pty Ltd"
+            }
+        });
 
         var checkedFiles = new List<(string Name, bool Existed, string Lock)>();
         var verifier = new Mock<ISignatureVerifier>();

@@ -15,12 +15,8 @@ namespace Ellera.Platform.FieldManagement.OnSite.Tests.Update;
 
 public class UpdateRuleTests
 {
-    private static IHost Host(JObject registry, Action<IServiceCollection>? configure = null)
-    {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(folder, "registry.json"), registry.ToString());
-        return RegistrationTests.BuildHost(folder, configure: configure);
-    }
+    private static IHost Host(JObject registry, Action<IServiceCollection>? configure = null) =>
+        RegistrationTests.BuildHost(RegistrationTests.DeviceFolder(registry), configure: configure);
 
     private static JObject Installed(string name, string version) => new() { ["DisplayName"] = name, ["DisplayVersion"] = version };
 
