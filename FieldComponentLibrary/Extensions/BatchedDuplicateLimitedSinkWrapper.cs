@@ -26,6 +26,9 @@ public static class BatchedDuplicateLimitedSinkWrapperExtensions
 public sealed class DuplicateLimitedSink(ILogEventSink inner, int maxLimit, TimeSpan sampleWindow, TimeSpan reportInterval, TimeProvider timeProvider)
     : ILogEventSink, IDisposable
 {
+    private static readonly MessageTemplate HeldBackTemplate =
+        new MessageTemplateParser().Parse("{HeldBackCount} events of {MessageTemplate} were held back by the log rate limit.");
+
     private readonly Dictionary<string, (DateTimeOffset WindowStart, int Count, int HeldBack)> _counts = new();
     private DateTimeOffset _lastReport = timeProvider.GetUtcNow();
 
@@ -51,8 +54,7 @@ public sealed class DuplicateLimitedSink(ILogEventSink inner, int maxLimit, Time
                 _lastReport = now;
                 foreach (var (template, state) in _counts.Where(pair => pair.Value.HeldBack > 0).ToList())
                 {
-                    (reports ??= []).Add(new LogEvent(now, LogEventLevel.Warning, null,
-                        new MessageTemplateParser().Parse("{HeldBackCount} events of {MessageTemplate} were held back by the log rate limit."),
+                    (reports ??= []).Add(new LogEvent(now, LogEventLevel.Warning, null, HeldBackTemplate,
                         [new LogEventProperty("HeldBackCount", new ScalarValue(state.HeldBack)), new LogEventProperty("MessageTemplate", new ScalarValue(template))]));
                     _counts[template] = state with { HeldBack = 0 };
                 }

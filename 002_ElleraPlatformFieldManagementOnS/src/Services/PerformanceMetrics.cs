@@ -63,10 +63,6 @@ public class EventCountMetric(string metricName, EventCountThresholdWithSlidingT
 {
     private readonly Queue<DateTimeOffset> _events = new();
 
-    public EventCountMetric() : this(string.Empty, new EventCountThresholdWithSlidingTimeWindowOptions(), TimeProvider.System)
-    {
-    }
-
     public string MetricName { get; } = metricName;
 
     public EventCountThresholdWithSlidingTimeWindowOptions Options { get; } = options;
