@@ -131,10 +131,7 @@ public class FieldManagementUninstall : IFieldManagementUninstall
         foreach (var windowsService in ApplicationContext.FieldManagementServices)
             try
             {
-                // Once success is false, the && short-circuits and skips the call to
-                // NukeServiceAsync for the remaining services.
-                success = success
-                    && await _uninstallManager.NukeServiceAsync(windowsService.Code, stoppingToken)
+                success &= await _uninstallManager.NukeServiceAsync(windowsService.Code, stoppingToken)
                         .ConfigureAwait(false);
             }
             catch (Exception exception)

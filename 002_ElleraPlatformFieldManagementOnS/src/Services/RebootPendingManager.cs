@@ -63,7 +63,7 @@ public class RebootPendingManager : IRebootPendingManager
 
         try
         {
-            using IRegistryKey? key = localMachineKey.OpenSubKey(@"SYSTEM\CurrentControlSet\ControlSet001\Session Manager");
+            using IRegistryKey? key = localMachineKey.OpenSubKey(@"SYSTEM\ControlSet001\Control\Session Manager");
             currentControlSet001SessionManager = key?.GetValue("PendingFileRenameOperations") != null;
         }
         catch (Exception e)
@@ -73,7 +73,7 @@ public class RebootPendingManager : IRebootPendingManager
 
         try
         {
-            using IRegistryKey? key = localMachineKey.OpenSubKey(@"SYSTEM\CurrentControlSet\ControlSet002\Session Manager");
+            using IRegistryKey? key = localMachineKey.OpenSubKey(@"SYSTEM\ControlSet002\Control\Session Manager");
             currentControlSet002SessionManager = key?.GetValue("PendingFileRenameOperations") != null;
         }
         catch (Exception e)

@@ -1,4 +1,5 @@
 using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
+using Ellera.Platform.FieldManagement.OnSite.Common.Constants;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Light.GuardClauses;
 using Microsoft.Extensions.Logging;
@@ -12,7 +13,8 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;
 
 /// <summary>
 /// Copies connector settings from the legacy SOFTWARE\VelneNo Software\Cloud Connector key to
-/// SOFTWARE\VelneNo Cloud\Connector without overwriting values already present there.
+/// <see cref="RegistryKeys.CloudConnector" />, where the settings are read, without overwriting
+/// values already present there.
 /// </summary>
 [ObfuscateTo("RegistryPorter")]
 [SupportedOSPlatform("windows")]
@@ -22,8 +24,6 @@ public class RegistryPorter : IRegistryPorter
     private readonly ILogger<RegistryPorter> _logger;
     private readonly IRegistry _registry;
 
-    private readonly string _newBaseRegistryKey = @"SOFTWARE\VelneNo Cloud";
-    private readonly string _newConnectorRegistryKey = "Connector";
     private readonly string _oldBaseRegistryKey = @"SOFTWARE\VelneNo Software";
     private readonly string _oldConnectorRegistryKey = "Cloud Connector";
 
@@ -64,8 +64,7 @@ public class RegistryPorter : IRegistryPorter
                 return true;
             }
 
-            using IRegistryKey newBaseKey = baseKey.OpenSubKey(_newBaseRegistryKey, true) ?? baseKey.CreateSubKey(_newBaseRegistryKey);
-            using IRegistryKey newConnectorKey = newBaseKey.OpenSubKey(_newConnectorRegistryKey, true) ?? newBaseKey.CreateSubKey(_newConnectorRegistryKey);
+            using IRegistryKey newConnectorKey = baseKey.OpenSubKey(RegistryKeys.CloudConnector, true) ?? baseKey.CreateSubKey(RegistryKeys.CloudConnector);
 
             PortValue(oldConnectorKey, newConnectorKey, "Profile");
             PortValue(oldConnectorKey, newConnectorKey, "CloudConnectorId");
