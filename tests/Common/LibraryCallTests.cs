@@ -40,7 +40,7 @@ public class LibraryCallTests
 
         bool RebootPending(string key, JObject values)
         {
-            File.WriteAllText(Path.Combine(folder, "registry.json"), new JObject { [$@"HKEY_LOCAL_MACHINE\{key}"] = values }.ToString());
+            RegistrationTests.WriteRegistry(folder, new JObject { [$@"HKEY_LOCAL_MACHINE\{key}"] = values });
             return rebootPendingManager.GetRebootPendingStatus().IsRebootPending;
         }
 

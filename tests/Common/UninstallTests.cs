@@ -28,8 +28,6 @@ public class UninstallTests
 
     private static JObject Application(string name) => new() { ["DisplayName"] = name };
 
-    private static string Data(string folder, params string[] path) => Path.Combine([folder, "folders", "CommonApplicationData", "Best Practice Cloud", .. path]);
-
     [Fact]
     public async Task Uninstall_removes_the_bundle_both_services_and_the_task_then_old_data_but_keeps_recent_logs()
     {
@@ -42,27 +40,27 @@ public class UninstallTests
             [$@"HKEY_USERS\{UninstallX86}\{agent:B}"] = Application("Fabrikam Field Recovery Agent")
         });
         var (bundleArguments, msiexecArguments) = (Program(bundle, 0), SystemProgram(folder, "msiexec.exe", 0));
-        foreach (var file in new[] { Data(folder, "Downloads", "old.msi"), Data(folder, "Maintenance", "Scripts", "ElleraFieldMaint.ps1"), Data(folder, "Logs", "old.log"), Data(folder, "Logs", "recent.log") })
+        foreach (var file in new[] { RegistrationTests.DataPath(folder, "Downloads", "old.msi"), RegistrationTests.DataPath(folder, "Maintenance", "Scripts", "ElleraFieldMaint.ps1"), RegistrationTests.DataPath(folder, "Logs", "old.log"), RegistrationTests.DataPath(folder, "Logs", "recent.log") })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             File.WriteAllText(file, "data");
         }
 
-        File.SetLastWriteTime(Data(folder, "Logs", "old.log"), DateTime.Now.AddDays(-10));
+        File.SetLastWriteTime(RegistrationTests.DataPath(folder, "Logs", "old.log"), DateTime.Now.AddDays(-10));
         using var host = RegistrationTests.BuildHost(folder);
         host.Services.GetRequiredService<IScheduledTaskManager>().EnsureFieldMaintenanceTaskExists();
 
         Assert.True(await host.Services.GetRequiredService<IFieldManagementUninstall>().UninstallAsync());
 
         var session = host.Services.GetRequiredService<ISettingsManager>().GetSessionId();
-        string Log(string name) => $"{Data(folder, "Logs", name)}_Uninstall_{session:B}_{DateTime.Now:yyyyMMdd}.log";
+        string Log(string name) => $"{RegistrationTests.DataPath(folder, "Logs", name)}_Uninstall_{session:B}_{DateTime.Now:yyyyMMdd}.log";
         Assert.Equal($"/uninstall /quiet /norestart /log {Log("ContosoCloudConnector")}\n", File.ReadAllText(bundleArguments));
         Assert.Equal([$"/X{controller:B} /quiet /norestart /L*+ {Log("FabrikamFieldController")}", $"/X{agent:B} /quiet /norestart /L*+ {Log("FabrikamFieldRecoveryAgent")}"],
             File.ReadAllLines(msiexecArguments));
         Assert.Null(WindowsStandIns.MaintenanceTask());
-        Assert.False(File.Exists(Data(folder, "Downloads", "old.msi")) || File.Exists(Data(folder, "Maintenance", "Scripts", "ElleraFieldMaint.ps1")) ||
-                     File.Exists(Data(folder, "Logs", "old.log")));
-        Assert.True(File.Exists(Data(folder, "Logs", "recent.log")));
+        Assert.False(File.Exists(RegistrationTests.DataPath(folder, "Downloads", "old.msi")) || File.Exists(RegistrationTests.DataPath(folder, "Maintenance", "Scripts", "ElleraFieldMaint.ps1")) ||
+                     File.Exists(RegistrationTests.DataPath(folder, "Logs", "old.log")));
+        Assert.True(File.Exists(RegistrationTests.DataPath(folder, "Logs", "recent.log")));
     }
 
     [Fact]
@@ -71,12 +69,12 @@ public class UninstallTests
         const string components = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components";
         var folder = Directory.CreateTempSubdirectory().FullName;
         var agentFolder = Path.Combine(folder, "folders", "ProgramFiles", "Best Practice Cloud", "BestPracticeFieldRecoveryAgent");
-        File.WriteAllText(Path.Combine(folder, "registry.json"), new JObject
+        RegistrationTests.WriteRegistry(folder, new JObject
         {
             [$@"HKEY_LOCAL_MACHINE\{UninstallX64}\{Guid.NewGuid():B}"] = Application("Fabrikam Field Controller"),
             [$@"{components}\Agent"] = new JObject { ["Key"] = Path.Combine(agentFolder, "agent.exe") },
             [$@"{components}\Other"] = new JObject { ["Key"] = @"C:\Other\other.exe" }
-        }.ToString());
+        });
         WindowsStandIns.RecoveryAgent("Running");
         var serviceControlArguments = SystemProgram(folder, "sc.exe", 0);
         using var host = RegistrationTests.BuildHost(folder);
@@ -114,7 +112,6 @@ public class UninstallTests
     public async Task Halo_Link_is_uninstalled_only_from_a_Premier_client_where_it_never_registered()
     {
         var folder = RegistrationTests.DeviceFolder([]);
-        var msiexec = Path.Combine(folder, "folders", "System", "msiexec.exe");
         using var host = RegistrationTests.BuildHost(folder);
         var haloUninstaller = host.Services.GetRequiredService<IHaloUninstaller>();
 
@@ -130,8 +127,8 @@ public class UninstallTests
                 registry[@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Halo Connect\Halo Link"] = new JObject { ["Encrypted Subscription Key"] = "key" };
             }
 
-            File.WriteAllText(Path.Combine(folder, "registry.json"), registry.ToString());
-            var arguments = Program(msiexec, exitCode);
+            RegistrationTests.WriteRegistry(folder, registry);
+            var arguments = SystemProgram(folder, "msiexec.exe", exitCode);
             File.Delete(arguments);
             var result = await haloUninstaller.UninstallHaloIfRequiredAsync();
             return (result, File.Exists(arguments) ? File.ReadAllLines(arguments) : []);

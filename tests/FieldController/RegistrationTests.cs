@@ -18,9 +18,19 @@ public class RegistrationTests
     internal static string DeviceFolder(JObject registry)
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(folder, "registry.json"), registry.ToString());
+        WriteRegistry(folder, registry);
         return folder;
     }
+
+    /// <summary>
+    /// Replaces the keys of the folder's registry stand-in file; the stand-in reads it on each use.
+    /// </summary>
+    internal static void WriteRegistry(string folder, JObject registry) => File.WriteAllText(Path.Combine(folder, "registry.json"), registry.ToString());
+
+    /// <summary>
+    /// A path under the product's data folder (ProgramData) in the folder's special folders.
+    /// </summary>
+    internal static string DataPath(string folder, params string[] path) => Path.Combine([folder, "folders", "CommonApplicationData", "Best Practice Cloud", .. path]);
 
     /// <summary>
     /// The host as Program builds it, with its stand-ins in a folder of the test's own.

@@ -42,9 +42,6 @@ public class WindowsStandIns : ICollectionFixture<CloudStandIn>
 [Collection(WindowsStandIns.Name)]
 public class MonitorJobTests(CloudStandIn cloud)
 {
-    internal static string MaintenanceFolder(string folder, string name) =>
-        Path.Combine(folder, "folders", "CommonApplicationData", "Best Practice Cloud", "Maintenance", name);
-
     [Fact]
     public async Task The_monitor_starts_the_stopped_recovery_agent()
     {
@@ -66,9 +63,9 @@ public class MonitorJobTests(CloudStandIn cloud)
 
         await CloudJobTests.TickAsync<FieldMaintenanceRemediationBackgroundService>(host);
 
-        var script = Path.Combine(MaintenanceFolder(folder, "Scripts"), "ElleraFieldMaint.ps1");
+        var script = RegistrationTests.DataPath(folder, "Maintenance", "Scripts", "ElleraFieldMaint.ps1");
         Assert.Contains("$maintScriptVersion = \"1.0.0.0\"", File.ReadAllText(script));
-        Assert.True(File.Exists(Path.Combine(MaintenanceFolder(folder, "Cli"), "ActionMan.exe")));
+        Assert.True(File.Exists(RegistrationTests.DataPath(folder, "Maintenance", "Cli", "ActionMan.exe")));
         var task = WindowsStandIns.MaintenanceTask()!;
         Assert.Equal(typeof(ScheduledTaskManager).Assembly.GetName().Version!.ToString(), task["RegistrationInfo"]!["Version"]!.ToString());
         Assert.True((bool)task["Settings"]!["Enabled"]!);

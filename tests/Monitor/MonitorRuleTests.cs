@@ -74,7 +74,7 @@ public class RemediationRuleTests(CloudStandIn cloud)
         // Task missing, script outdated.
         File.Delete(WindowsStandIns.TasksFile);
         var folder = await NewDeviceWithConfigurationAsync();
-        var scripts = Directory.CreateDirectory(MonitorJobTests.MaintenanceFolder(folder.Path, "Scripts")).FullName;
+        var scripts = Directory.CreateDirectory(RegistrationTests.DataPath(folder.Path, "Maintenance", "Scripts")).FullName;
         File.WriteAllText(Path.Combine(scripts, "ElleraFieldMaint.ps1"), string.Format(ScriptVersionLine, "0.9.0.0"));
 
         await CloudJobTests.TickAsync<FieldMaintenanceRemediationBackgroundService>(folder.Host);
@@ -94,7 +94,7 @@ public class RemediationRuleTests(CloudStandIn cloud)
 
         await CloudJobTests.TickAsync<FieldMaintenanceRemediationBackgroundService>(host);
 
-        Assert.Contains(string.Format(ScriptVersionLine, "1.0.0.0"), File.ReadAllText(Path.Combine(MonitorJobTests.MaintenanceFolder(folder.Path, "Scripts"), "ElleraFieldMaint.ps1")));
+        Assert.Contains(string.Format(ScriptVersionLine, "1.0.0.0"), File.ReadAllText(RegistrationTests.DataPath(folder.Path, "Maintenance", "Scripts", "ElleraFieldMaint.ps1")));
         Assert.Equal(CurrentTaskVersion, WindowsStandIns.MaintenanceTask()?["RegistrationInfo"]?["Version"]?.ToString());
     }
 
