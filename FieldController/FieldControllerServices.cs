@@ -35,8 +35,7 @@ public static class FieldControllerServices
         services.Configure<ConfigurationOptions>(configuration.GetSection(nameof(ConfigurationOptions)))
             .Configure<AuthTokenHandlerOptions>(configuration.GetSection(nameof(AuthTokenHandlerOptions)))
             .Configure<PerformanceMetricsOptions>(configuration.GetSection(nameof(PerformanceMetricsOptions)))
-            .Configure<AggregatedLoggerOptions>(configuration.GetSection(nameof(AggregatedLoggerOptions)))
-            .Configure<PortValidationOptions>(configuration.GetSection(nameof(PortValidationOptions)));
+            .Configure<AggregatedLoggerOptions>(configuration.GetSection(nameof(AggregatedLoggerOptions)));
 
         services.AddSingleton(ApplicationContext.FieldController)
             .AddSingleton(new ServiceCheckConfiguration

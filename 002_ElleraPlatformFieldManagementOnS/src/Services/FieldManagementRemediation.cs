@@ -801,12 +801,12 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                     }
                     else if (installedSoftware.Version < serviceComponent.Version)
                     {
-                        _logger.LogDebug("Service \"{service}\" installed version v{version} is out of date.", serviceComponent.Name, installedSoftware);
+                        _logger.LogDebug("Service \"{service}\" installed version v{version} is out of date.", serviceComponent.Name, installedSoftware.Version);
                         success = false;
                     }
                     else
                     {
-                        _logger.LogDebug("Service \"{service}\" installed version v{version} is ok.", serviceComponent.Name, installedSoftware);
+                        _logger.LogDebug("Service \"{service}\" installed version v{version} is ok.", serviceComponent.Name, installedSoftware.Version);
                     }
                 }
                 catch (Exception exception)

@@ -435,13 +435,13 @@ public class FileAssistant : IFileAssistant
         return GetFile(_directoryRetriever.GetDownloadsDirectory(), fileName);
     }
 
+    public IFileVersionInfo GetFileVersionInfo(string fileName) => _fileSystemAccessor.FileVersionInfo.GetVersionInfo(fileName);
+
     /// <summary>
     /// The file takes its extension from the download URL and its name from the component Id, so a
     /// URL ending in ".zip" gives "&lt;32 hex digits&gt;.zip" under a folder keyed by code and
     /// version.
     /// </summary>
-    public IFileVersionInfo GetFileVersionInfo(string fileName) => _fileSystemAccessor.FileVersionInfo.GetVersionInfo(fileName);
-
     public IFileInfo GetDownloadFile(Component component)
     {
         component.MustNotBeNull();
