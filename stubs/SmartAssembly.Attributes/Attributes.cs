@@ -3,9 +3,9 @@
 namespace SmartAssembly.Attributes;
 
 [AttributeUsage(AttributeTargets.All, Inherited = false)]
-public sealed class ObfuscateToAttribute(string newName) : Attribute
+public sealed class ObfuscateToAttribute : Attribute
 {
-    public string NewName { get; } = newName;
+    public ObfuscateToAttribute(string newName) { }
 }
 
 [AttributeUsage(AttributeTargets.All, Inherited = false)]

@@ -1,7 +1,7 @@
 // Stand-in for System.ServiceProcess.ServiceController (the Windows service control manager) off
 // Windows. The services and their states live in the JSON file named by the FIELD_SERVICES_FILE
 // environment variable (default: <temp>/field-services.json), a map of service name to
-//   { "displayName": "...", "status": "Stopped" | "Running" | ..., "startable": true }
+//   { "status": "Stopped" | "Running" | ..., "startable": true }
 // ("startable" defaults to true; a missing file means no services). Start and Stop write the new
 // state to the file; Status is read from the file on first use and cached until Refresh, as the
 // real controller caches it.
@@ -25,13 +25,10 @@ public enum ServiceControllerStatus
 public class TimeoutException : Exception
 {
     public TimeoutException() : base("Time out has expired and the operation has not been completed.") { }
-    public TimeoutException(string? message) : base(message) { }
-    public TimeoutException(string? message, Exception? innerException) : base(message, innerException) { }
 }
 
 public class ServiceController : Component
 {
-    private string? _displayName;
     private ServiceControllerStatus? _status;
 
     public ServiceController(string name)
@@ -42,20 +39,14 @@ public class ServiceController : Component
 
     public string ServiceName { get; }
 
-    public string DisplayName => _displayName ??= Find().DisplayName ?? ServiceName;
-
     public ServiceControllerStatus Status => _status ??= Find().Status;
 
     public static ServiceController[] GetServices() =>
         ServiceStore.Read()
-            .Select(pair => new ServiceController(pair.Key) { _displayName = pair.Value.DisplayName ?? pair.Key, _status = pair.Value.Status })
+            .Select(pair => new ServiceController(pair.Key) { _status = pair.Value.Status })
             .ToArray();
 
-    public void Refresh()
-    {
-        _displayName = null;
-        _status = null;
-    }
+    public void Refresh() => _status = null;
 
     /// <summary>Stopped becomes Running; the cached Status is unchanged until Refresh.</summary>
     public void Start() => Change(entry =>
@@ -117,7 +108,6 @@ internal static class ServiceStore
 
     internal sealed class Entry
     {
-        public string? DisplayName { get; set; }
         public ServiceControllerStatus Status { get; set; } = ServiceControllerStatus.Stopped;
         public bool Startable { get; set; } = true;
     }

@@ -6,7 +6,6 @@
 //       "Settings": { "Enabled": true, ... }, "Triggers": [ { "$type": "Daily", ... } ], "Actions": [ ... ] } } }
 // The root folder "\" always exists. Every folder and task read goes to the file, so one process
 // sees what another registered. Nothing runs the tasks: a task is Disabled or Ready, never Running.
-using System.Collections;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Text.Json;
@@ -274,7 +273,7 @@ public sealed class TaskFolder : IDisposable
     private static FileNotFoundException NotFound(string path) => new($"The system cannot find the file specified: {path}", path);
 }
 
-public sealed class TaskFolderCollection : IEnumerable<TaskFolder>
+public sealed class TaskFolderCollection
 {
     private readonly IReadOnlyList<TaskFolder> _folders;
 
@@ -284,12 +283,9 @@ public sealed class TaskFolderCollection : IEnumerable<TaskFolder>
     public TaskFolder this[string name] =>
         _folders.FirstOrDefault(folder => folder.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
         ?? throw new ArgumentException($"No folder named \"{name}\".", nameof(name));
-
-    public IEnumerator<TaskFolder> GetEnumerator() => _folders.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public sealed class TaskCollection : IEnumerable<Task>
+public sealed class TaskCollection
 {
     private readonly IReadOnlyList<Task> _tasks;
 
@@ -299,9 +295,6 @@ public sealed class TaskCollection : IEnumerable<Task>
     public Task this[string name] =>
         _tasks.FirstOrDefault(task => task.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
         ?? throw new ArgumentOutOfRangeException(nameof(name), name, "No task of that name.");
-
-    public IEnumerator<Task> GetEnumerator() => _tasks.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 /// <summary>A registered task, read from the file when it was fetched.</summary>
@@ -319,8 +312,6 @@ public sealed class Task : IDisposable
     public TaskFolder Folder { get; }
 
     public string Name { get; }
-
-    public string Path => Folder.Path == TaskFolder.RootPath ? TaskFolder.RootPath + Name : Folder.Path + "\\" + Name;
 
     /// <summary>Setting it writes the file.</summary>
     public bool Enabled

@@ -6,6 +6,7 @@ using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SmartAssembly.Attributes;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;
 
@@ -13,12 +14,16 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;
 /// Calls the Field Management Api for this device through the authenticated client, at the base
 /// url that the field configuration names.
 /// </summary>
+[ObfuscateTo("FieldManagementApiManager")]
 public class FieldManagementApiManager(
     IHttpClientFactory httpClientFactory,
     IFieldManagementApiUrlProvider fieldManagementApiUrlProvider,
     ISettingsManager settingsManager,
     ILogger<FieldManagementApiManager> logger) : IFieldManagementApiManager
 {
+    private readonly IFieldManagementApiUrlProvider _fieldManagementApiUrlProvider = fieldManagementApiUrlProvider.MustNotBeNull();
+    private readonly ISettingsManager _settingsManager = settingsManager.MustNotBeNull();
+    private readonly ILogger<FieldManagementApiManager> _logger = logger.MustNotBeNull();
     private readonly HttpClient _httpClient = httpClientFactory.MustNotBeNull().CreateClient(HttpClientNames.Authenticated);
 
     public Task UploadStateAsync(JObject status, CancellationToken cancellationToken) =>
@@ -40,7 +45,7 @@ public class FieldManagementApiManager(
         }
         catch (Exception e)
         {
-            logger.LogDebug(e, "Unable to get the Field Configuration from the Field Management Api.");
+            _logger.LogDebug(e, "Unable to get the Field Configuration from the Field Management Api.");
             return null;
         }
     }
@@ -58,12 +63,12 @@ public class FieldManagementApiManager(
     {
         try
         {
-            using var response = await _httpClient.GetAsync(new Uri(new Uri(fieldManagementApiUrlProvider.FieldManagementApiBaseUrl), "health"), cancellationToken).ConfigureAwait(false);
+            using var response = await _httpClient.GetAsync(new Uri(new Uri(_fieldManagementApiUrlProvider.FieldManagementApiBaseUrl), "health"), cancellationToken).ConfigureAwait(false);
             return response.IsSuccessStatusCode;
         }
         catch (Exception e)
         {
-            logger.LogDebug(e, "The Field Management Api health check failed.");
+            _logger.LogDebug(e, "The Field Management Api health check failed.");
             return false;
         }
     }
@@ -73,7 +78,7 @@ public class FieldManagementApiManager(
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
     {
         using var request = new HttpRequestMessage(method,
-            new Uri(new Uri(fieldManagementApiUrlProvider.FieldManagementApiBaseUrl), $"devices/{settingsManager.GetCloudConnectorId()}/{path}"));
+            new Uri(new Uri(_fieldManagementApiUrlProvider.FieldManagementApiBaseUrl), $"devices/{_settingsManager.GetCloudConnectorId()}/{path}"));
         if (body is not null)
         {
             request.Content = new StringContent(JsonConvert.SerializeObject(body, Defaults.JsonSerializerSettings), Encoding.UTF8, "application/json");

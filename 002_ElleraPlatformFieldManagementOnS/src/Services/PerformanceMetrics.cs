@@ -3,6 +3,7 @@ using System.Dynamic;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Options;
 using Microsoft.Extensions.Options;
+using SmartAssembly.Attributes;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;
 
@@ -10,9 +11,13 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;
 /// Counts each run of a named method as an event in a sliding time window, and warns when the
 /// count reaches the window's threshold. Nothing is counted while metrics collection is disabled.
 /// </summary>
+[ObfuscateTo("PerformanceMetrics")]
 public class PerformanceMetrics(IOptions<PerformanceMetricsOptions> options, TimeProvider timeProvider, ILogger<PerformanceMetrics> logger)
     : IPerformanceMetrics
 {
+    private readonly IOptions<PerformanceMetricsOptions> _options = options.MustNotBeNull();
+    private readonly TimeProvider _timeProvider = timeProvider.MustNotBeNull();
+    private readonly ILogger<PerformanceMetrics> _logger = logger.MustNotBeNull();
     private readonly ConcurrentDictionary<string, EventCountMetric> _metrics = new();
 
     public T? TryGetMetric<T>(string metricName) where T : IMetric, new() =>
@@ -40,18 +45,18 @@ public class PerformanceMetrics(IOptions<PerformanceMetricsOptions> options, Tim
 
     private void Count(string metricName)
     {
-        if (!options.Value.MetricsCollectionEnabled)
+        if (!_options.Value.MetricsCollectionEnabled)
         {
             return;
         }
 
         var metric = _metrics.GetOrAdd(metricName, name => new EventCountMetric(name,
-            options.Value.AuthFailureEventCountMetricsOptions ?? new EventCountThresholdWithSlidingTimeWindowOptions(), timeProvider));
+            _options.Value.AuthFailureEventCountMetricsOptions ?? new EventCountThresholdWithSlidingTimeWindowOptions(), _timeProvider));
         metric.StartMeasurement();
         metric.StopMeasurement();
         if (metric.Count >= metric.Options.CountThreshold)
         {
-            logger.LogWarning("{metricName} reached {count} events within {window}.", metricName, metric.Count, metric.Options.TimeWindow);
+            _logger.LogWarning("{metricName} reached {count} events within {window}.", metricName, metric.Count, metric.Options.TimeWindow);
         }
     }
 }

@@ -32,7 +32,7 @@ public abstract class TimedBackgroundService<T> : BackgroundService where T : cl
         Logger.LogInformation("{service} starts in {initialDelay}, then runs every {interval}.", typeof(T).Name, _initialDelay, Interval);
         try
         {
-            await Task.Delay(_initialDelay, _timeProvider, stoppingToken);
+            await Task.Delay(_initialDelay, _timeProvider, stoppingToken).ConfigureAwait(false);
             for (var tick = 1; !stoppingToken.IsCancellationRequested; tick++)
             {
                 var correlationId = Guid.NewGuid();
@@ -41,7 +41,7 @@ public abstract class TimedBackgroundService<T> : BackgroundService where T : cl
                     Logger.Log(tick == 1 ? LogLevel.Information : LogLevel.Debug, "{service} tick {tick} ({correlationId}) started.", typeof(T).Name, tick, correlationId);
                     try
                     {
-                        await ExecuteAsync(correlationId, stoppingToken);
+                        await ExecuteAsync(correlationId, stoppingToken).ConfigureAwait(false);
                     }
                     catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
                     {
@@ -49,7 +49,7 @@ public abstract class TimedBackgroundService<T> : BackgroundService where T : cl
                     }
                 }
 
-                await Task.Delay(Interval, _timeProvider, stoppingToken);
+                await Task.Delay(Interval, _timeProvider, stoppingToken).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)

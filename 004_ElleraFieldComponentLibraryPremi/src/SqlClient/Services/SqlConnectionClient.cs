@@ -125,8 +125,8 @@ public sealed class SqlConnectionClient : ISqlConnectionClient
 
     private static async Task<SqlConnection> OpenConnectionAsync(string dataSource, DatabaseConnectorDbCredential credential, int connectionTimeoutSeconds, CancellationToken cancellationToken)
     {
-        // The instance presents a self-signed certificate unless one has been installed, so it is
-        // trusted as the Database Connector's own certificate is.
+        // The instance presents a self-signed certificate unless one has been installed, so its
+        // certificate is trusted without validation, whatever certificate it presents.
         var connectionStringBuilder = new SqlConnectionStringBuilder
         {
             ConnectTimeout = connectionTimeoutSeconds,
