@@ -73,10 +73,9 @@ public class RegistrationTests
     [Theory]
     [InlineData("--help", 0)]
     [InlineData("--DoNotUpdat", 1)]
-    public void A_help_request_or_a_mistyped_flag_ends_the_program_before_its_host_starts(string argument, int exitCode)
+    public async Task A_help_request_or_a_mistyped_flag_ends_the_program_before_its_host_starts(string argument, int exitCode)
     {
         var run = Task.Run(() => typeof(FieldControllerServices).Assembly.EntryPoint!.Invoke(null, [new[] { argument }]));
-        Assert.True(run.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal(exitCode, run.Result);
+        Assert.Equal(exitCode, await run.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }
