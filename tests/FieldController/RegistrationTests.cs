@@ -8,6 +8,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
 
+// Each host built here becomes Serilog's static logger, whose settings enricher reads (and, if absent, stores) the
+// cloud connector id of that host's registry file; tests running side by side would write ids into each other's files.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
 
 public class RegistrationTests
