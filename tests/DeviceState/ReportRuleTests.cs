@@ -1,3 +1,6 @@
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Ellera.FieldComponentLibrary.Abstractions.Constants;
 using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
@@ -114,5 +117,20 @@ public class ReportRuleTests
         Assert.Equal("{1.0,", group["PSCompatibleVersions"]!.ToString());
         Assert.Equal(JTokenType.Null, group["Empty"]!.Type);
         Assert.Null(probe.Report["Errors"]);
+    }
+
+    [Fact]
+    public void The_database_connector_handler_refuses_a_self_signed_certificate_for_another_host()
+    {
+        using var host = RegistrationTests.BuildHost(RegistrationTests.DeviceFolder(new JObject()));
+        var handler = host.Services.GetRequiredService<IHttpMessageHandlerFactory>().CreateHandler("databaseconnector_unauthenticated");
+        while (handler is DelegatingHandler delegating) handler = delegating.InnerHandler!;
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=other.host", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var request = new HttpRequestMessage(HttpMethod.Get, "https://127.0.0.1:49189/api/v1/health");
+
+        Assert.False(((HttpClientHandler)handler).ServerCertificateCustomValidationCallback!(request, certificate, null,
+            SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
     }
 }

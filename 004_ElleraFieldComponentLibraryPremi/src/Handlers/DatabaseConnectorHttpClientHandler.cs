@@ -27,9 +27,9 @@ internal sealed class DatabaseConnectorHttpClientHandler : HttpClientHandler
     /// A chain failure on this connection is expected when the Database Connector presents its own
     /// self-signed certificate, rather than one issued by a publicly trusted CA.
     ///
-    /// A fully trusted certificate is accepted. Otherwise the peer must have presented a certificate,
-    /// and that certificate must be self-signed (i.e. its own issuer) - the service always generates
-    /// one on first start. Anything else is rejected.
+    /// A fully trusted certificate is accepted. Otherwise the peer must have presented a certificate
+    /// for the requested host name, and that certificate must be self-signed (i.e. its own issuer) -
+    /// the service always generates one on first start. Anything else is rejected.
     /// </summary>
     private bool AcceptSelfSignedDatabaseConnectorCertificate(
         HttpRequestMessage httpRequestMessage,
@@ -61,15 +61,15 @@ internal sealed class DatabaseConnectorHttpClientHandler : HttpClientHandler
 
         using var remoteCertificate = new X509Certificate2(certificate);
 
-        var isSelfSigned = remoteCertificate.SubjectName.RawData
-            .SequenceEqual(remoteCertificate.IssuerName.RawData);
+        var isSelfSigned = sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors
+            && remoteCertificate.SubjectName.RawData.SequenceEqual(remoteCertificate.IssuerName.RawData);
 
         if (!isSelfSigned)
         {
             if (_logger.IsEnabled(LogLevel.Debug))
             {
                 _logger.LogDebug(
-                    "Rejected Corvane Database Connector TLS certificate: certificate is not self-signed (subject \"{subject}\" issued by \"{issuer}\", {sslPolicyErrors}). Only a self-signed Database Connector certificate (or a fully trusted one) is accepted.",
+                    "Rejected Corvane Database Connector TLS certificate: certificate is not a self-signed certificate for this host (subject \"{subject}\" issued by \"{issuer}\", {sslPolicyErrors}). Only a self-signed Database Connector certificate (or a fully trusted one) is accepted.",
                     remoteCertificate.Subject,
                     remoteCertificate.Issuer,
                     sslPolicyErrors
