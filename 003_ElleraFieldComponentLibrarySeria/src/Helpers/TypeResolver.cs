@@ -20,9 +20,10 @@ namespace Ellera.FieldComponentLibrary.Serialisation.Helpers
                 return resolvedType;
             }
 
-            // Takes everything before the first comma as the full type name, e.g. "A.B.C, A.B"
-            // gives "A.B.C".
-            var match = Regex.Match(assemblyQualifiedName, @"(?<fullName>[^,]*),.*");
+            // Takes everything before the comma that follows the type name and any bracketed type
+            // arguments as the full type name, e.g. "A.B.C, A.B" gives "A.B.C" and
+            // "A.G`1[[A.B.C, A.B]], A" gives "A.G`1[[A.B.C, A.B]]".
+            var match = Regex.Match(assemblyQualifiedName, @"^(?<fullName>[^,\[]*(?:\[.*\])?),.*");
             if (match.Success)
             {
                 var fullName = match.Groups["fullName"].Value;
