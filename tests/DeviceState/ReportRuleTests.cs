@@ -3,6 +3,7 @@ using Ellera.FieldComponentLibrary.Abstractions.Constants;
 using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
+using Ellera.Platform.FieldManagement.OnSite.Common.Services;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Constants;
 using CommandQuery = Ellera.Platform.FieldManagement.OnSite.DeviceState.Models.CommandQuery;
 using Ellera.Platform.FieldManagement.OnSite.DeviceState.Services;
@@ -21,11 +22,11 @@ public class ReportRuleTests
 {
     /// <summary>
     /// The report base with its protected steps opened, over the given registry and a process that
-    /// prints the given output.
+    /// prints the given output, or over the given process factory.
     /// </summary>
-    private sealed class Probe(IRegistry registry, string output = "", string error = "") : BaseReportManager(ApplicationContext.FieldController,
+    private sealed class Probe(IRegistry registry, string output = "", string error = "", IProcessFactory? processFactory = null) : BaseReportManager(ApplicationContext.FieldController,
         Mock.Of<IEnvironmentInformationRetriever>(), Mock.Of<ILazyConfigurator>(), new MemoryCache(new MemoryCacheOptions()),
-        Mock.Of<IProcessFactory>(factory => factory.CreateNew() == Mock.Of<IProcess>(process =>
+        processFactory ?? Mock.Of<IProcessFactory>(factory => factory.CreateNew() == Mock.Of<IProcess>(process =>
             process.StandardOutput == new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(output)), Encoding.UTF8, false, 1024, false) &&
             process.StandardError == new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(error)), Encoding.UTF8, false, 1024, false) &&
             process.HasExited == true)),
@@ -114,5 +115,16 @@ public class ReportRuleTests
         Assert.Equal("{1.0,", group["PSCompatibleVersions"]!.ToString());
         Assert.Equal(JTokenType.Null, group["Empty"]!.Type);
         Assert.Null(probe.Report["Errors"]);
+    }
+
+    [Fact]
+    public async Task A_command_that_fills_the_error_pipe_before_its_output_ends_gives_both_its_output_and_its_error()
+    {
+        var probe = new Probe(Mock.Of<IRegistry>(), processFactory: new ProcessFactory());
+
+        await probe.RunAsync(CommandQueryType.Executable, "sh", "-c \"printf %0100000d 0 >&2; echo done\"");
+
+        Assert.Equal(new JArray("done"), probe.Report["Group"], JToken.EqualityComparer);
+        Assert.Equal(100000, probe.Report["Errors"]!["Group"]!.Single().ToString().Length);
     }
 }

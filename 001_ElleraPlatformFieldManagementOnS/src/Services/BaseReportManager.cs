@@ -420,14 +420,25 @@ public abstract class BaseReportManager
 
         await process.StartAsync(linkedCancellation.Token).ConfigureAwait(false);
 
-        var standardOutput = await process.StandardOutput.ReadToEndAsync(linkedCancellation.Token).ConfigureAwait(false);
-        var standardError = await process.StandardError.ReadToEndAsync(linkedCancellation.Token).ConfigureAwait(false);
-
-        await process.WaitForExitAsync(linkedCancellation.Token).ConfigureAwait(false);
-
-        if (!process.HasExited)
+        // Both streams are read at once, so a command that fills one pipe is not left blocked
+        // while the other is read. A command still running when the reads or the wait throw is
+        // killed.
+        string standardOutput;
+        string standardError;
+        try
         {
-            process.Kill();
+            var standardErrorTask = process.StandardError.ReadToEndAsync(linkedCancellation.Token);
+            standardOutput = await process.StandardOutput.ReadToEndAsync(linkedCancellation.Token).ConfigureAwait(false);
+            standardError = await standardErrorTask.ConfigureAwait(false);
+
+            await process.WaitForExitAsync(linkedCancellation.Token).ConfigureAwait(false);
+        }
+        finally
+        {
+            if (!process.HasExited)
+            {
+                process.Kill();
+            }
         }
 
         // The separator defaults to the environment newline. Entries are always trimmed, and empty

@@ -938,7 +938,7 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
                     DeviceStateGroupNames.TestTcpServerConnection, PingTimeout);
             }
 
-            var pingInstance = new Ping();
+            using var pingInstance = new Ping();
             var reply = await pingInstance.SendPingAsync(remoteAddress, PingTimeout, cancellationToken: stoppingToken)
                 .ConfigureAwait(false);
 

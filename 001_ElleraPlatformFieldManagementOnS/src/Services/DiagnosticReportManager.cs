@@ -301,8 +301,8 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
         {
             // The DNS lookup stops at PingTimeout or at shutdown, whichever comes first. Either
             // one shows up as an error under IpAddress.
-            var timeoutCancellationTokenSource = new CancellationTokenSource(PingTimeout);
-            var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutCancellationTokenSource.Token, stoppingToken);
+            using var timeoutCancellationTokenSource = new CancellationTokenSource(PingTimeout);
+            using var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutCancellationTokenSource.Token, stoppingToken);
             var ipAddresses = await Dns.GetHostAddressesAsync(requestUri.Host, linkedCancellationTokenSource.Token).ConfigureAwait(false);
 
             // All resolved addresses are listed, IPv4 and IPv6 alike. An empty array means the
@@ -319,7 +319,7 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
     {
         try
         {
-            var ping = new Ping();
+            using var ping = new Ping();
             // PingTimeout is in milliseconds here. ICMP is often blocked, so false does not mean
             // HTTP to the host will fail.
             var reply = await ping.SendPingAsync(requestUri.Host, PingTimeout, null, null, stoppingToken).ConfigureAwait(false);
@@ -366,7 +366,7 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
                 }
 
                 // Extract the file path, throwing away the trailing parameters
-                servicePath = Regex.Replace(pathName, "^\"([^\"]*)\".*$", "$1");
+                servicePath = Regex.Replace(pathName, "^(?:\"([^\"]*)\"|(.*?\\.exe)\\s).*$", "$1$2", RegexOptions.IgnoreCase);
 
                 var fileVersionInfo = _fileAssistant.GetFileVersionInfo(servicePath);
 
