@@ -7,6 +7,7 @@ using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Ellera.Platform.FieldManagement.OnSite.Common.Options;
 using Ellera.Platform.FieldManagement.OnSite.Common.Services;
+using Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Time.Testing;
@@ -76,6 +77,58 @@ public class CloudRuleTests
         return (manager, settings, time, () => requests);
     }
 
+    /// <summary>
+    /// A key keeper whose settings hold the stored key and entropy in memory; readKey runs on each
+    /// read of the stored key.
+    /// </summary>
+    private static (EncryptionKeyManager Keys, Mock<ISettingsManager> Settings) CreateKeys(Action? readKey = null)
+    {
+        RegistrationTests.UseTestDataProtectionKey();
+        byte[]? key = null, entropy = null;
+        var settings = new Mock<ISettingsManager>();
+        settings.Setup(s => s.GetEncryptedResilientFileEncryptionKey()).Returns(() =>
+        {
+            readKey?.Invoke();
+            return key;
+        });
+        settings.Setup(s => s.SaveEncryptedResilientFileEncryptionKey(It.IsAny<byte[]>())).Callback((byte[] value) => key = value);
+        settings.Setup(s => s.GetEncryptedResilientFileEntropy()).Returns(() => entropy);
+        settings.Setup(s => s.SaveEncryptedResilientFileEntropy(It.IsAny<byte[]>())).Callback((byte[] value) => entropy = value);
+        var cryptor = new Mock<Ellera.FieldComponentLibrary.Abstractions.Interfaces.ICryptor>();
+        cryptor.Setup(c => c.GenerateKey()).Returns(() => System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        return (new EncryptionKeyManager(cryptor.Object, settings.Object, NullLogger<EncryptionKeyManager>.Instance), settings);
+    }
+
+    [Fact]
+    public async Task A_regeneration_that_starts_while_a_retrieve_stores_a_new_key_replaces_that_key_once_the_retrieve_is_done()
+    {
+        Task? regeneration = null;
+        EncryptionKeyManager keys = null!;
+        (keys, _) = CreateKeys(() =>
+        {
+            // The retrieve holds its semaphore here, before it stores the new key.
+            regeneration ??= Task.Run(() => keys.GenerateEncryptionKeysAsync());
+            Thread.Sleep(200);
+        });
+        using var disposal = keys;
+
+        var first = await keys.RetrieveResilientFileEncryptionKeyAsync();
+        await regeneration!;
+
+        Assert.NotNull(first);
+        Assert.NotEqual(first, await keys.RetrieveResilientFileEncryptionKeyAsync());
+    }
+
+    [Fact]
+    public async Task A_key_that_cannot_be_saved_fails_the_store()
+    {
+        var (keys, settings) = CreateKeys();
+        using var disposal = keys;
+        settings.Setup(s => s.SaveEncryptedResilientFileEncryptionKey(It.IsAny<byte[]>())).Throws(new IOException("The settings are read-only."));
+
+        await Assert.ThrowsAsync<IOException>(() => keys.StoreResilientFileEncryptionKeyAsync([1, 2, 3]));
+    }
+
     [Fact]
     public async Task A_conflict_clears_the_connector_id_and_unavailable_holds_requests_back_until_retry_after()
     {
@@ -95,7 +148,7 @@ public class CloudRuleTests
         Assert.Equal(token, await backedOff.GetAccessTokenAsync("http://api/", CancellationToken.None));
     }
 
-    private sealed class Handler(Func<HttpResponseMessage> respond) : HttpMessageHandler
+    internal sealed class Handler(Func<HttpResponseMessage> respond) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) => Task.FromResult(respond());
     }

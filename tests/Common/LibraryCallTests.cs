@@ -1,4 +1,6 @@
+using System.Runtime.InteropServices;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
+using Ellera.Platform.FieldManagement.OnSite.Common.ExtensionMethods;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
@@ -90,6 +92,22 @@ public class LibraryCallTests
         Assert.False(await dotNetInstallationManager.InstallAsync([7]));
 
         Assert.Equal([new Uri("https://builds.dotnet.microsoft.com/dotnet/WindowsDesktop/10.0.5/windowsdesktop-runtime-10.0.5-win-x64.exe")], requested);
+    }
+
+    [Fact]
+    public void A_pointer_converts_to_the_struct_in_the_memory_it_points_at()
+    {
+        var value = Guid.NewGuid();
+        var pointer = Marshal.AllocHGlobal(Marshal.SizeOf<Guid>());
+        try
+        {
+            Marshal.StructureToPtr(value, pointer, false);
+            Assert.Equal(value, pointer.ToStruct<Guid>());
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(pointer);
+        }
     }
 
     [Fact]

@@ -1,7 +1,11 @@
+using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
+using Ellera.Platform.FieldManagement.OnSite.Common.Services;
 using Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
 using Ellera.Platform.FieldManagement.OnSite.Tests.Monitor;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Moq;
 using Newtonsoft.Json.Linq;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Tests.Common;
@@ -86,6 +90,24 @@ public class UninstallTests
         Assert.False(Directory.Exists(agentFolder));
         Assert.Equal(["Other"], JObject.Parse(File.ReadAllText(Path.Combine(folder, "registry.json"))).Properties()
             .Where(key => key.Name.StartsWith(components)).Select(key => key.Name[(components.Length + 1)..]));
+    }
+
+    [Fact]
+    public async Task A_data_directory_that_is_not_found_is_skipped_and_the_other_data_is_still_cleaned_up()
+    {
+        var fileSystem = new System.IO.Abstractions.FileSystem();
+        var cli = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(cli, "ActionMan.exe"), "data");
+        var directories = new Mock<IDirectoryRetriever>();
+        directories.Setup(d => d.GetMaintenanceCliDirectory()).Returns(fileSystem.DirectoryInfo.New(cli));
+        var cleanup = new Mock<IInstallationCleanupManager>();
+        var uninstall = new FieldManagementUninstall(directories.Object, fileSystem, cleanup.Object, Mock.Of<IScheduledTaskManager>(), TimeProvider.System,
+            Mock.Of<IUninstallManager>(), NullLogger<FieldManagementUninstall>.Instance);
+
+        await uninstall.UninstallAsync();
+
+        cleanup.Verify(c => c.Add(It.Is<System.IO.Abstractions.IFileInfo>(file => file.FullName == Path.Combine(cli, "ActionMan.exe"))));
+        cleanup.Verify(c => c.Cleanup());
     }
 
     [Fact]

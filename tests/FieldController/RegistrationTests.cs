@@ -37,11 +37,17 @@ public class RegistrationTests
     internal static string DataPath(string folder, params string[] path) => Path.Combine([folder, "folders", "CommonApplicationData", "Best Practice Cloud", .. path]);
 
     /// <summary>
+    /// Points the DPAPI stand-in at the tests' own key file.
+    /// </summary>
+    internal static void UseTestDataProtectionKey() =>
+        Environment.SetEnvironmentVariable("FIELD_DPAPI_KEY_FILE", Path.Combine(Path.GetTempPath(), "field-controller-tests-dpapi.key"));
+
+    /// <summary>
     /// The host as Program builds it, with its stand-ins in a folder of the test's own.
     /// </summary>
     internal static IHost BuildHost(string folder, string[]? arguments = null, Action<IServiceCollection>? configure = null)
     {
-        Environment.SetEnvironmentVariable("FIELD_DPAPI_KEY_FILE", Path.Combine(Path.GetTempPath(), "field-controller-tests-dpapi.key"));
+        UseTestDataProtectionKey();
         var options = new CommandLine.Parser().ParseArguments<ServiceCommandLineArgumentOptions>(arguments ?? []).Value ?? new ServiceCommandLineArgumentOptions();
         var builder = Host.CreateDefaultBuilder().UseContentRoot(AppContext.BaseDirectory)
             .ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string?>

@@ -1,6 +1,8 @@
+using System.IO.Compression;
 using System.Reflection;
 using System.ServiceProcess;
 using Ellera.FieldComponentLibrary.Abstractions.Enumerations;
+using Ellera.Platform.FieldManagement.Models.Constants;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.BackgroundServices;
 using Ellera.Platform.FieldManagement.OnSite.Common.Constants.Configuration;
@@ -96,6 +98,60 @@ public class RemediationRuleTests(CloudStandIn cloud)
 
         Assert.Contains(string.Format(ScriptVersionLine, "1.0.0.0"), File.ReadAllText(RegistrationTests.DataPath(folder.Path, "Maintenance", "Scripts", "ElleraFieldMaint.ps1")));
         Assert.Equal(CurrentTaskVersion, WindowsStandIns.MaintenanceTask()?["RegistrationInfo"]?["Version"]?.ToString());
+    }
+
+    [Fact]
+    public async Task Field_management_remediation_checks_the_latest_bundle_and_holds_the_update_lock_while_installing()
+    {
+        Component Bundle(int major) => new() { Code = "Bundle", Type = SoftwarePackageTypeCodes.Bundle, Version = new Version(major, 0) };
+        var configuration = new FieldConfiguration { CurrentComponents = [Bundle(2), Bundle(3), Bundle(1)] };
+        var cache = new Mock<IFieldConfigurationCache>();
+        cache.Setup(c => c.GetCachedFieldConfigurationAsync(It.IsAny<CancellationToken>())).ReturnsAsync(configuration);
+        var steps = new List<string>();
+        var installer = new Mock<IInstallationManager>();
+        installer.Setup(i => i.GetInstalledVersion(It.IsAny<Component>())).Callback((Component bundle) => steps.Add($"check {bundle.Version}"));
+        installer.Setup(i => i.GetComponentsToBeInstalledAsync(It.IsAny<string>(), configuration, It.IsAny<CancellationToken>()))
+            .ReturnsAsync(() => [new LocalComponent<Component>(new Component(), Mock.Of<System.IO.Abstractions.IFileInfo>())]);
+        installer.Setup(i => i.InstallUpdatesAsync(It.IsAny<ICollection<LocalComponent<Component>>>(), It.IsAny<CancellationToken>())).Callback(() => steps.Add("install"));
+        var locks = new Mock<ILockFileManager>();
+        locks.Setup(l => l.ObtainLockAsync(It.IsAny<WindowsService>(), It.IsAny<CancellationToken>())).Callback(() => steps.Add("lock")).ReturnsAsync(true);
+        locks.Setup(l => l.ReleaseLockAsync(It.IsAny<WindowsService>(), It.IsAny<CancellationToken>())).Callback(() => steps.Add("release")).ReturnsAsync(true);
+        var remediation = new FieldManagementRemediation(cache.Object, Mock.Of<IFieldMaintenanceManager>(), Mock.Of<IFileAssistant>(), Mock.Of<IFileDownloader>,
+            Mock.Of<IInstallationCleanupManager>(), installer.Object, locks.Object, Mock.Of<IScheduledTaskManager>(), Mock.Of<IUninstallManager>(),
+            Mock.Of<IWindowsServiceManager>(), NullLogger<FieldManagementRemediation>.Instance);
+
+        await remediation.RemediateAsync(remediateFieldMaintenance: false);
+
+        Assert.Equal(["check 3.0", "check 3.0", "lock", "install", "release", "lock", "install", "release", "check 3.0"], steps);
+    }
+
+    [Fact]
+    public async Task A_zipped_ActionMan_is_extracted_to_its_executable_path_and_used_from_there_once_at_the_configured_version()
+    {
+        var actionMan = typeof(RemediationRuleTests).Assembly.Location;
+        var component = new Component
+        {
+            Id = Guid.NewGuid(), Code = ApplicationContext.ActionMan.Code, DownloadUrl = new Uri("http://127.0.0.1/ActionMan.zip"), ExecutableName = "ActionMan.exe",
+            Version = Version.Parse(System.Diagnostics.FileVersionInfo.GetVersionInfo(actionMan).FileVersion!)
+        };
+        var cache = new Mock<IFieldConfigurationCache>();
+        cache.Setup(c => c.GetCachedFieldConfigurationAsync(It.IsAny<CancellationToken>())).ReturnsAsync(new FieldConfiguration { CurrentComponents = [component] });
+        var folder = RegistrationTests.DeviceFolder([]);
+        using var host = RegistrationTests.BuildHost(folder, configure: services => services.AddSingleton(cache.Object));
+        var archive = host.Services.GetRequiredService<IFileAssistant>().GetDownloadFile(component).FullName;
+        Directory.CreateDirectory(Path.GetDirectoryName(archive)!);
+        using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
+        {
+            zip.CreateEntryFromFile(actionMan, "ActionMan.exe");
+        }
+
+        var extracted = await host.Services.GetRequiredService<IFieldMaintenanceManager>().DownloadActionManAsync(CancellationToken.None);
+        File.Delete(archive);
+        var used = await host.Services.GetRequiredService<IFieldMaintenanceManager>().DownloadActionManAsync(CancellationToken.None);
+
+        Assert.Equal(RegistrationTests.DataPath(folder, "Maintenance", "Cli", "ActionMan.exe"), used.FullName);
+        Assert.Equal(used.FullName, extracted.FullName);
+        Assert.Equal(File.ReadAllBytes(actionMan), File.ReadAllBytes(used.FullName));
     }
 
     private async Task<(string Path, IHost Host)> NewDeviceWithConfigurationAsync()

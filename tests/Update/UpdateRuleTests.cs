@@ -1,3 +1,4 @@
+using System.IO.Abstractions;
 using Ellera.FieldComponentLibrary.Abstractions.Enumerations;
 using Ellera.Platform.FieldManagement.Models.Constants;
 using Ellera.Platform.FieldManagement.Models.Enums;
@@ -5,10 +6,13 @@ using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Ellera.Platform.FieldManagement.OnSite.Common.Services;
+using Ellera.Platform.FieldManagement.OnSite.Tests.Common;
 using Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Time.Testing;
+using Moq;
 using Newtonsoft.Json.Linq;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Tests.Update;
@@ -37,6 +41,29 @@ public class UpdateRuleTests
         Assert.True(component.IsCompatibleWithOperatingSystem(new Version(10, 0, 19045)));
         Assert.False(component.IsCompatibleWithOperatingSystem(new Version(6, 3)));
         Assert.Equal("/quiet /log \"/logs/Installs.log\"", component.GetLaunchArguments(new System.IO.Abstractions.FileSystem().FileInfo.New("/logs/Installs.log")));
+    }
+
+    [Fact]
+    public async Task An_empty_or_interrupted_download_leaves_no_file_so_the_next_attempt_downloads_again()
+    {
+        var file = new FileSystem().FileInfo.New(Path.Combine(Directory.CreateTempSubdirectory().FullName, "component.msi"));
+        using var cancellation = new CancellationTokenSource();
+        var files = new Mock<IFileAssistant>();
+        files.Setup(f => f.GetFileStream(file.FullName, FileMode.CreateNew, FileAccess.Write)).Returns((string path, FileMode mode, FileAccess access) =>
+        {
+            var stream = new FileSystem().File.Open(path, mode, access);
+            cancellation.Cancel();
+            return stream;
+        });
+        var bodies = new Queue<string>(["", "component", "component"]);
+        using var downloader = new FileDownloader(files.Object, new HttpClient(new CloudRuleTests.Handler(() => new HttpResponseMessage { Content = new StringContent(bodies.Dequeue()) })),
+            Mock.Of<ISettingsManager>(), NullLogger<FileDownloader>.Instance);
+        var url = new Uri("http://127.0.0.1/component.msi");
+
+        Assert.False(await downloader.DownloadFileAsync(url, file, CancellationToken.None));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => downloader.DownloadFileAsync(url, file, cancellation.Token));
+        Assert.True(await downloader.DownloadFileAsync(url, file, CancellationToken.None));
+        Assert.Equal("component", File.ReadAllText(file.FullName));
     }
 
     [Fact]

@@ -12,7 +12,7 @@ public static class PointerExtensions
 
     /// <summary>
     /// Converts a memory pointer to a struct of type <typeparamref name="T"/>.
-    /// Allocates unmanaged memory, converts the pointer to the struct, and ensures memory is freed.
+    /// Reads the struct from the memory the pointer refers to; that memory stays the caller's to free.
     /// </summary>
     /// <typeparam name="T">The struct type to convert the pointer to.</typeparam>
     /// <param name="pointer">The memory pointer to convert.</param>
@@ -20,22 +20,7 @@ public static class PointerExtensions
     public static T ToStruct<T>(this IntPtr pointer) 
         where T : struct
     {
-        // The unmanaged size comes from T's marshalling layout, which can differ from its managed
-        // size.
-        var size = Marshal.SizeOf<T>();
-
-        try
-        {
-            pointer = Marshal.AllocHGlobal(size);
-            return (T?)Marshal.PtrToStructure(pointer, typeof(T)) ?? new T();
-        }
-        finally
-        {
-            if (pointer != IntPtr.Zero)
-            {
-                Marshal.FreeHGlobal(pointer);
-            }
-        }
+        return (T?)Marshal.PtrToStructure(pointer, typeof(T)) ?? new T();
     }
 
     /// <summary>

@@ -96,13 +96,14 @@ public class EncryptionKeyManager : IEncryptionKeyManager, IDisposable
 
         try
         {
-            // The save semaphore is taken before the retrieve semaphore, and the retrieve
-            // semaphore is only attempted when the first was acquired.
-            saveAcquired = await _saveSemaphore.WaitAsync(_semaphoreWaitTimeout, cancellationToken);
-            retrieveAcquired = saveAcquired &&
-                               await _retrieveSemaphore.WaitAsync(_semaphoreWaitTimeout, cancellationToken);
+            // The retrieve semaphore is taken before the save semaphore, in the same order as a
+            // retrieve that stores a new key, and the save semaphore is only attempted when the
+            // first was acquired.
+            retrieveAcquired = await _retrieveSemaphore.WaitAsync(_semaphoreWaitTimeout, cancellationToken);
+            saveAcquired = retrieveAcquired &&
+                           await _saveSemaphore.WaitAsync(_semaphoreWaitTimeout, cancellationToken);
 
-            if (retrieveAcquired)
+            if (saveAcquired)
             {
                 _settingsManager.SaveEncryptedResilientFileEncryptionKey([]);
                 _settingsManager.SaveEncryptedResilientFileEntropy([]);
@@ -236,7 +237,8 @@ public class EncryptionKeyManager : IEncryptionKeyManager, IDisposable
 
         try
         {
-            // An empty or null value throws inside the try, so it is logged and nothing is stored.
+            // An empty or null value throws inside the try, so it is logged, nothing is stored and
+            // the exception reaches the caller.
             value.MustNotBeNullOrEmpty(nameof(value));
 
             acquired = await _saveSemaphore.WaitAsync(_semaphoreWaitTimeout, cancellationToken);
@@ -259,6 +261,7 @@ public class EncryptionKeyManager : IEncryptionKeyManager, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Couldn't encrypt resilient file encryption key");
+            throw;
         }
         finally
         {

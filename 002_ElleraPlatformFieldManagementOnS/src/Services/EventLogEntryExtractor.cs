@@ -74,9 +74,9 @@ public class EventLogEntryExtractor : IEventLogEntryExtractor
     {
         var now = _timeProvider.GetUtcNow().LocalDateTime;
         var periodStart = now.Subtract(period);
-        // Level<5 keeps critical (1), error (2) and warning (3) and drops information (4) and
+        // Level<4 keeps critical (1), error (2) and warning (3) and drops information (4) and
         // verbose (5); level 0 also passes.
-        var query = $"*[System/Level<5 and " +
+        var query = $"*[System/Level<4 and " +
                     $"  System/TimeCreated/@SystemTime >= '{periodStart.ToUniversalTime():o}' and " +
                     $"  System/TimeCreated/@SystemTime <= '{now.ToUniversalTime():o}']";
 

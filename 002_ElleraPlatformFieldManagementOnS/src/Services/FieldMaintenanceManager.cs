@@ -84,7 +84,9 @@ public class FieldMaintenanceManager : IFieldMaintenanceManager
             }
             else if (downloadedFile.Exists)
             {
-                IFileInfo copiedFile = _fileAssistant.CopyFile(downloadedFile, executable, true, true);
+                // An archive stays where it is and is extracted below; only a plain executable is
+                // copied to the executable path.
+                IFileInfo copiedFile = isActionManZipped ? downloadedFile : _fileAssistant.CopyFile(downloadedFile, executable, true, true);
                 if (copiedFile.Exists)
                 {
                     success = true;
@@ -111,7 +113,7 @@ public class FieldMaintenanceManager : IFieldMaintenanceManager
                              actionManConfiguration.Version,
                              actionManConfiguration.DownloadUrl);
             success = await _fileDownloader.DownloadFileAsync(actionManConfiguration.DownloadUrl, downloadedFile, stoppingToken).ConfigureAwait(false);
-            if (actionManConfiguration.Code == ApplicationContext.ActionMan.Code && success)
+            if (actionManConfiguration.Code == ApplicationContext.ActionMan.Code && success && !isActionManZipped)
             {
                 downloadedFile = _fileAssistant.CopyFile(downloadedFile, executable, true, true);
             }
@@ -122,7 +124,9 @@ public class FieldMaintenanceManager : IFieldMaintenanceManager
             throw new ApplicationException($"Failed to download {actionManConfiguration.Name} v{actionManConfiguration.Version} from \"{actionManConfiguration.DownloadUrl}\".");
         }
 
-        if (isActionManZipped)
+        // An executable already at the configured version is used as it is; only an archive is
+        // extracted, and ActionMan's extracted executable is copied to the executable path.
+        if (isActionManZipped && downloadedFile != executable)
         {
             _installationCleanupManager.Add(downloadedFile);
             _logger.LogTrace("Unzipping {name} v{version}.",
@@ -131,7 +135,10 @@ public class FieldMaintenanceManager : IFieldMaintenanceManager
             actionManConfiguration.ExecutableName.MustNotBeNullOrEmpty(nameof(actionManConfiguration.ExecutableName));
             IDirectoryInfo extractionDestination = _fileAssistant.ExtractFile(downloadedFile, downloadedFile.Directory!, true);
             _installationCleanupManager.Add(extractionDestination);
-            return _fileAssistant.GetFile(extractionDestination, actionManConfiguration.ExecutableName);
+            IFileInfo extractedFile = _fileAssistant.GetFile(extractionDestination, actionManConfiguration.ExecutableName);
+            return actionManConfiguration.Code == ApplicationContext.ActionMan.Code
+                ? _fileAssistant.CopyFile(extractedFile, executable, true, true)
+                : extractedFile;
         }
 
         return downloadedFile;

@@ -136,11 +136,19 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 }))
                 {
                     _logger.LogDebug("Could not obtain exclusive lock to remediate \"{service}\" service; forcing lock release.", windowsService);
+                    await _lockFileManager.ReleaseLockAsync(windowsService, stoppingToken).ConfigureAwait(false);
                 }
 
-                await _lockFileManager.ReleaseLockAsync(windowsService, stoppingToken).ConfigureAwait(false);
-
-                await _installationManager.InstallUpdatesAsync(localComponents, stoppingToken).ConfigureAwait(false);
+                // The lock is held while installing and released afterwards, even when the
+                // installation throws.
+                try
+                {
+                    await _installationManager.InstallUpdatesAsync(localComponents, stoppingToken).ConfigureAwait(false);
+                }
+                finally
+                {
+                    await _lockFileManager.ReleaseLockAsync(windowsService, stoppingToken).ConfigureAwait(false);
+                }
 
                 return true;
             }
@@ -261,8 +269,8 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             }
 
             // Only components of the bundle type are considered. When several are present, the one
-            // with the lowest Version is chosen. When there are none, MinBy returns null.
-            return cachedFieldConfiguration.CurrentComponents.Where(component => component.Type == SoftwarePackageTypeCodes.Bundle).MinBy(bundle => bundle.Version);
+            // with the highest Version is chosen. When there are none, MaxBy returns null.
+            return cachedFieldConfiguration.CurrentComponents.Where(component => component.Type == SoftwarePackageTypeCodes.Bundle).MaxBy(bundle => bundle.Version);
         }
 
         /// <summary>
@@ -497,6 +505,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             catch (Exception exception)
             {
                 _logger.LogError(exception, "Failed to remediate Field Maintenance."); 
+                result = false;
             }
 
             if (result)

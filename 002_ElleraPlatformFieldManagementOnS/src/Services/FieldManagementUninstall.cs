@@ -117,7 +117,7 @@ public class FieldManagementUninstall : IFieldManagementUninstall
         {
             _logger.LogDebug(exception,
                 "An error occurred while getting files and sub-directories in the \"{directory}\" directory.",
-                directory.FullName);
+                directory?.FullName);
         }
     }
 

@@ -130,8 +130,8 @@ public class FileDownloader : IFileDownloader, IDisposable
         sourceUrl.MustBeAbsoluteUri();
         destinationFile.MustNotBeNull();
 
-        // An existing file counts as success and is never checked again, so a partial file left by
-        // an earlier attempt is reused as it is.
+        // An existing file counts as success and is never checked again; a failed or empty
+        // download below removes its file, so only a completed download is reused.
         if (destinationFile.Exists)
         {
             _logger.LogDebug("Skipped downloading from url {url} to file \"{file}\" as the file already exists.",
@@ -149,19 +149,31 @@ public class FileDownloader : IFileDownloader, IDisposable
             // CreateNew throws if the file appears after the existence check, so a file created in
             // between is never overwritten.
             await using var fileStream = _fileAssistant.GetFileStream(destinationFile.FullName, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write);
-            await response.Content.CopyToAsync(fileStream, stoppingToken).ConfigureAwait(false);
+            try
+            {
+                await response.Content.CopyToAsync(fileStream, stoppingToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A copy interrupted by cancellation or a network error leaves no partial file.
+                fileStream.Close();
+                destinationFile.Delete();
+                throw;
+            }
+
             fileStream.Close();
             // Refresh is needed because Exists and Length are cached from before the download.
             // Without it the checks below would still see the missing file.
             destinationFile.Refresh();
 
 
-            // An empty body counts as a failure, but the zero-length file stays on disk, and the
-            // existence check above will skip it next time.
+            // An empty body counts as a failure, and the zero-length file is removed so the next
+            // call downloads again.
             if (destinationFile == null || !destinationFile.Exists || destinationFile.Length == 0)
             {
                 _logger.LogError("An error occurred downloading from url {url} to file \"{file}\".", sourceUrl,
                     destinationFile.FullName);
+                destinationFile.Delete();
                 return false;
             }
 

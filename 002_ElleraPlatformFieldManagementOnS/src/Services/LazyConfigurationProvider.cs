@@ -40,7 +40,8 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
 
         /// <summary>
         /// Only the first subscriber awaits the load and invokes the loaded delegate; later
-        /// subscribers are only combined into it and are not called by this method.
+        /// subscribers are combined into it, and one that arrives after the load has completed is
+        /// invoked by this method with the loaded configuration.
         /// </summary>
         public async Task WhenLoadCompletedAsync(Func<T , Task> onCompletion)
         {
@@ -55,7 +56,11 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 await _multiCastConfigurationLoadedDelegate(config);
             }
             else
+            {
                 _multiCastConfigurationLoadedDelegate += onCompletion;
+                if (_taskCompletionSource.Task.IsCompleted)
+                    await onCompletion(await _taskCompletionSource.Task);
+            }
         }
 
         public Task OnConfigurationChangedAsync(Func<T , T, Task> onChanged)
@@ -86,7 +91,13 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 await _multiCastConfigurationLoadedDelegate(config);
             }
             else
+            {
                 _multiCastConfigurationLoadedDelegate += async (value) => await passedMethod(null, value);
+                // The loaded delegate is not invoked again, so a subscriber that arrives after the
+                // load has completed is invoked here.
+                if (_taskCompletionSource.Task.IsCompleted)
+                    await passedMethod(null, await _taskCompletionSource.Task);
+            }
             
             //on Configuration subscription
             if (_multiCastConfigurationChangedDelegate == null)

@@ -70,10 +70,9 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                         return (T)(object)TimeSpan.Parse(settingFromFieldConfig);
                     return (T)Convert.ChangeType(settingFromFieldConfig, typeof(T));
                 }
-                catch (InvalidCastException ex)
+                catch (Exception ex) when (ex is InvalidCastException or FormatException or OverflowException)
                 {
-                    // Only InvalidCastException falls back to the default; a FormatException from
-                    // parsing propagates to the caller.
+                    // A value that cannot be converted or parsed falls back to the default.
                     _logger.LogError(ex, "Failed to convert setting {settingName} to type {T}.", settingName, typeof(T).Name);
                 }
             }
