@@ -1,16 +1,21 @@
 using System.IdentityModel.Tokens.Jwt;
 using HttpStatusCode = System.Net.HttpStatusCode;
 using System.Security.Authentication;
+using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.Caches;
+using Ellera.Platform.FieldManagement.OnSite.Common.Constants;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Ellera.Platform.FieldManagement.OnSite.Common.Options;
 using Ellera.Platform.FieldManagement.OnSite.Common.Services;
+using Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Time.Testing;
+using Microsoft.Win32;
 using Moq;
+using Newtonsoft.Json.Linq;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Tests.Common;
 
@@ -57,7 +62,7 @@ public class CloudRuleTests
         cache.Verify(c => c.StoreCachedFieldConfigurationAsync(fromApi, It.IsAny<CancellationToken>()));
     }
 
-    private static (AuthenticationManager Manager, Mock<ISettingsManager> Settings, FakeTimeProvider Time, Func<int> Requests) CreateAuthentication(
+    private static (AuthenticationManager Manager, Mock<ISettingsManager> Settings, FakeTimeProvider Time, Func<int> Requests, Mock<IPerformanceMetrics> Metrics) CreateAuthentication(
         params HttpResponseMessage[] responses)
     {
         var requests = 0;
@@ -70,22 +75,24 @@ public class CloudRuleTests
         identifiers.Setup(i => i.GetIdentifiers(true)).Returns([]);
         var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
         var options = Options.Create(new AuthTokenHandlerOptions());
+        var metrics = new Mock<IPerformanceMetrics>();
         var manager = new AuthenticationManager(options, settings.Object, factory.Object, NullLogger<AuthenticationManager>.Instance, secrets.Object,
-            new AccessTokenCache(options, time), identifiers.Object, Mock.Of<IPerformanceMetrics>(), time, Mock.Of<IExecutionContextUpdateService>(),
+            new AccessTokenCache(options, time), identifiers.Object, metrics.Object, time, Mock.Of<IExecutionContextUpdateService>(),
             new AuthenticationStatus(time, options));
-        return (manager, settings, time, () => requests);
+        return (manager, settings, time, () => requests, metrics);
     }
 
     [Fact]
     public async Task A_conflict_clears_the_connector_id_and_unavailable_holds_requests_back_until_retry_after()
     {
-        var (manager, settings, _, _) = CreateAuthentication(new HttpResponseMessage(HttpStatusCode.Conflict) { Content = new StringContent("taken") });
+        var (manager, settings, _, _, metrics) = CreateAuthentication(new HttpResponseMessage(HttpStatusCode.Conflict) { Content = new StringContent("taken") });
         await Assert.ThrowsAsync<AuthenticationException>(() => manager.GetAccessTokenAsync("http://api/", CancellationToken.None));
         settings.Verify(s => s.ClearCloudConnectorId());
+        metrics.Verify(m => m.WithMetric(MetricsConstants.AuthFailuresCount, It.IsAny<Action>()), Times.Once);
 
         var unavailable = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { Content = new StringContent("busy"), Headers = { RetryAfter = new(TimeSpan.FromMinutes(5)) } };
         var token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(expires: DateTime.UtcNow.AddHours(1)));
-        var (backedOff, _, time, requests) = CreateAuthentication(unavailable,
+        var (backedOff, _, time, requests, _) = CreateAuthentication(unavailable,
             new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($$"""{"token":"{{token}}","deviceSecret":"secret"}""") });
         await Assert.ThrowsAsync<AuthenticationException>(() => backedOff.GetAccessTokenAsync("http://api/", CancellationToken.None));
         time.Advance(TimeSpan.FromMinutes(4));
@@ -93,6 +100,35 @@ public class CloudRuleTests
         Assert.Equal(1, requests());
         time.Advance(TimeSpan.FromMinutes(2));
         Assert.Equal(token, await backedOff.GetAccessTokenAsync("http://api/", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Too_many_requests_with_a_retry_after_date_are_retried_once()
+    {
+        var token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(expires: DateTime.UtcNow.AddHours(1)));
+        var (manager, _, _, requests, _) = CreateAuthentication(
+            new HttpResponseMessage(HttpStatusCode.TooManyRequests) { Content = new StringContent("slow down"), Headers = { RetryAfter = new(DateTimeOffset.UtcNow) } },
+            new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($$"""{"token":"{{token}}","deviceSecret":"secret"}""") });
+
+        Assert.Equal(token, await manager.GetAccessTokenAsync("http://api/", CancellationToken.None));
+        Assert.Equal(2, requests());
+    }
+
+    [Fact]
+    public void A_32_bit_process_clears_the_connector_id_in_the_view_that_it_reads_it_from()
+    {
+        var id = Guid.NewGuid();
+        var folder = RegistrationTests.DeviceFolder(new JObject { [@"HKEY_LOCAL_MACHINE\SOFTWARE\Best Practice Cloud\Connector"] = new JObject { ["CloudConnectorId"] = id.ToString() } });
+        IRegistry view64 = new Stubs.FileRegistry.FileRegistry(Path.Combine(folder, "registry.json")), view32 = new Stubs.FileRegistry.FileRegistry(Path.Combine(folder, "registry32.json"));
+        var registry = new Mock<IRegistry>();
+        // A 32-bit process's default view is the 32-bit one.
+        registry.Setup(r => r.OpenBaseKey(It.IsAny<RegistryHive>(), It.IsAny<RegistryView>()))
+            .Returns((RegistryHive hive, RegistryView view) => (view == RegistryView.Registry64 ? view64 : view32).OpenBaseKey(hive, view));
+        var settings = new SettingsManager(Mock.Of<IEnvironmentInformationRetriever>(environment => environment.Is64BitOperatingSystem), registry.Object);
+
+        Assert.Equal(id, settings.GetCloudConnectorId());
+        settings.ClearCloudConnectorId();
+        Assert.NotEqual(id, settings.GetCloudConnectorId());
     }
 
     private sealed class Handler(Func<HttpResponseMessage> respond) : HttpMessageHandler

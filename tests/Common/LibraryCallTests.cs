@@ -74,7 +74,7 @@ public class LibraryCallTests
     }
 
     [Fact]
-    public async Task Only_the_runtimes_that_are_missing_are_downloaded_and_an_unknown_major_version_fails()
+    public async Task Only_the_runtimes_that_are_missing_are_downloaded_and_a_failed_download_or_an_unknown_major_version_fails()
     {
         var requested = new List<Uri>();
         var fileDownloader = new Mock<IFileDownloader>();
@@ -86,7 +86,8 @@ public class LibraryCallTests
         }), configure: services => services.AddSingleton(fileDownloader.Object));
         var dotNetInstallationManager = host.Services.GetRequiredService<IDotNetInstallationManager>();
 
-        Assert.True(await dotNetInstallationManager.InstallAsync([4, 10]));
+        Assert.False(await dotNetInstallationManager.InstallAsync([4, 10]));
+        Assert.True(await dotNetInstallationManager.InstallAsync([4]));
         Assert.False(await dotNetInstallationManager.InstallAsync([7]));
 
         Assert.Equal([new Uri("https://builds.dotnet.microsoft.com/dotnet/WindowsDesktop/10.0.5/windowsdesktop-runtime-10.0.5-win-x64.exe")], requested);

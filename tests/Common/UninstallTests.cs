@@ -14,17 +14,19 @@ public class UninstallTests
 
     /// <summary>
     /// A program of the test's own where Windows has one (msiexec, sc.exe, a bundle): it notes its
-    /// arguments in a file beside it, whose path is returned, and exits with the given code.
+    /// arguments in a file beside it, whose path is returned, runs the given shell commands and
+    /// exits with the given code.
     /// </summary>
-    private static string Program(string path, int exitCode)
+    internal static string Program(string path, int exitCode, string commands = "")
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, $"#!/bin/sh\necho \"$@\" >> \"{path}.args\"\nexit {exitCode}\n");
+        File.WriteAllText(path, $"#!/bin/sh\necho \"$@\" >> \"{path}.args\"\n{commands}\nexit {exitCode}\n");
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path + ".args";
     }
 
-    private static string SystemProgram(string folder, string name, int exitCode) => Program(Path.Combine(folder, "folders", "System", name), exitCode);
+    private static string SystemProgram(string folder, string name, int exitCode, string commands = "") =>
+        Program(Path.Combine(folder, "folders", "System", name), exitCode, commands);
 
     private static JObject Application(string name) => new() { ["DisplayName"] = name };
 
@@ -73,7 +75,8 @@ public class UninstallTests
         {
             [$@"HKEY_LOCAL_MACHINE\{UninstallX64}\{Guid.NewGuid():B}"] = Application("Fabrikam Field Controller"),
             [$@"{components}\Agent"] = new JObject { ["Key"] = Path.Combine(agentFolder, "agent.exe") },
-            [$@"{components}\Other"] = new JObject { ["Key"] = @"C:\Other\other.exe" }
+            [$@"{components}\Other"] = new JObject { ["Key"] = @"C:\Other\other.exe" },
+            [$@"{components}\Sibling"] = new JObject { ["Key"] = Path.Combine(agentFolder + "Helper", "helper.exe") }
         });
         WindowsStandIns.RecoveryAgent("Running");
         var serviceControlArguments = SystemProgram(folder, "sc.exe", 0);
@@ -84,7 +87,7 @@ public class UninstallTests
         Assert.Equal("Stopped", JObject.Parse(File.ReadAllText(WindowsStandIns.ServicesFile))["BestPracticeFieldRecoveryAgent"]!["status"]!.ToString());
         Assert.Equal("delete BestPracticeFieldRecoveryAgent\n", File.ReadAllText(serviceControlArguments));
         Assert.False(Directory.Exists(agentFolder));
-        Assert.Equal(["Other"], JObject.Parse(File.ReadAllText(Path.Combine(folder, "registry.json"))).Properties()
+        Assert.Equal(["Other", "Sibling"], JObject.Parse(File.ReadAllText(Path.Combine(folder, "registry.json"))).Properties()
             .Where(key => key.Name.StartsWith(components)).Select(key => key.Name[(components.Length + 1)..]));
     }
 
@@ -106,6 +109,20 @@ public class UninstallTests
         Assert.Equal(0, await uninstallManager.UninstallAsync("Contoso Editor"));
 
         Assert.StartsWith($"/X{found:B} /quiet", Assert.Single(File.ReadAllLines(msiexecArguments)));
+    }
+
+    [Fact]
+    public async Task An_uninstaller_still_running_when_the_caller_cancels_is_killed_and_fails()
+    {
+        var folder = RegistrationTests.DeviceFolder(new JObject { [$@"HKEY_LOCAL_MACHINE\{UninstallX64}\{Guid.NewGuid():B}"] = Application("Contoso Viewer") });
+        SystemProgram(folder, "msiexec.exe", 0, "sleep 1\ntouch \"$0.finished\"");
+        using var host = RegistrationTests.BuildHost(folder);
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+
+        Assert.NotEqual(0, await host.Services.GetRequiredService<IUninstallManager>().UninstallAsync("Contoso Viewer", cancellation.Token));
+
+        await Task.Delay(TimeSpan.FromSeconds(1.5));
+        Assert.False(File.Exists(Path.Combine(folder, "folders", "System", "msiexec.exe.finished")));
     }
 
     [Fact]

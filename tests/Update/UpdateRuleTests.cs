@@ -1,14 +1,19 @@
+using System.IO.Abstractions;
+using System.Reflection;
 using Ellera.FieldComponentLibrary.Abstractions.Enumerations;
+using Ellera.FieldComponentLibrary.Abstractions.Interfaces;
 using Ellera.Platform.FieldManagement.Models.Constants;
 using Ellera.Platform.FieldManagement.Models.Enums;
 using Ellera.Platform.FieldManagement.Models.FieldConfiguration.v3;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
 using Ellera.Platform.FieldManagement.OnSite.Common.Models;
 using Ellera.Platform.FieldManagement.OnSite.Common.Services;
+using Ellera.Platform.FieldManagement.OnSite.Tests.Common;
 using Ellera.Platform.FieldManagement.OnSite.Tests.FieldController;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Time.Testing;
+using Moq;
 using Newtonsoft.Json.Linq;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Tests.Update;
@@ -66,6 +71,19 @@ public class UpdateRuleTests
     }
 
     [Fact]
+    public async Task An_installer_that_writes_more_than_a_pipe_holds_runs_to_its_end()
+    {
+        using var host = Host([], services => services.AddSingleton(Mock.Of<ISignatureVerifier>(verifier =>
+            verifier.IsSignatureValid(It.IsAny<IFileInfo>(), false, false, It.IsAny<string?>()))));
+        var setup = Path.Combine(Directory.CreateTempSubdirectory().FullName, "setup.exe");
+        UninstallTests.Program(setup, 0, "head -c 200000 /dev/zero");
+        var manager = (InstallationManager)host.Services.GetRequiredService<IInstallationManager>();
+
+        Assert.True(await manager.InstallComponentAsync(new LocalComponent<Component>(new Component { Code = "Tool", Name = "Tool", Version = new Version(1, 0) },
+            new FileSystem().FileInfo.New(setup)), CancellationToken.None));
+    }
+
+    [Fact]
     public async Task The_update_lock_refuses_the_other_service_until_released_or_expired()
     {
         var time = new FakeTimeProvider(DateTimeOffset.Now);
@@ -101,5 +119,20 @@ public class UpdateRuleTests
         };
 
         Assert.Equal([2, 8], runner.CalculateOneTimeActionsToRun(configuration).Select(action => action.Id));
+    }
+
+    [Fact]
+    public async Task A_one_time_action_still_running_at_its_timeout_is_killed()
+    {
+        using var host = Host([]);
+        var action = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ActionMan.exe");
+        UninstallTests.Program(action, 0, "sleep 1\ntouch \"$0.finished\"");
+        var run = (Task<int>)typeof(OneTimeActionRunner).GetMethod("RunActionAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(host.Services.GetRequiredService<IOneTimeActionRunner>(), [new FileSystem().FileInfo.New(action), "", TimeSpan.FromMilliseconds(200), CancellationToken.None])!;
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+
+        await Task.Delay(TimeSpan.FromSeconds(1.5));
+        Assert.False(File.Exists(action + ".finished"));
     }
 }

@@ -18,10 +18,9 @@ public static class Policies
     #region Fields
 
     /// <summary>
-    /// Shared jitter source. Random is not thread-safe, so concurrent retries draw from it
-    /// unsynchronised.
+    /// Shared jitter source. Random.Shared is thread-safe, so concurrent retries can draw from it.
     /// </summary>
-    private static readonly Random _jitterer = new();
+    private static readonly Random _jitterer = Random.Shared;
 
     #endregion
 
@@ -88,7 +87,9 @@ public static class Policies
         .HandleResult<HttpResponseMessage>(r => r.StatusCode == HttpStatusCode.TooManyRequests && r.Headers.RetryAfter != null)
         .WaitAndRetryAsync(
             retryCount: 1,
-            (_, result, _) => result.Result.Headers.RetryAfter!.Delta!.Value,
+            // A Retry-After given as an HTTP date waits until that date, or not at all once it has passed.
+            (_, result, _) => result.Result.Headers.RetryAfter!.Delta ??
+                              TimeSpan.FromTicks(Math.Max(0, (result.Result.Headers.RetryAfter.Date!.Value - DateTimeOffset.UtcNow).Ticks)),
             (exception, sleepDuration, attemptNumber, context) => {Log.Logger
                     .ForContext("SourceContext", nameof(TooManyRequestsRetryPolicy))
                     .Debug(exception!.Exception, "Too many requests have been sent to the API. Attempt {attemptNumber} {correlationId:B}, retrying in {sleepDuration}.", attemptNumber, context.CorrelationId, sleepDuration);

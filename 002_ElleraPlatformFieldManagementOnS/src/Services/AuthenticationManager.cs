@@ -169,7 +169,7 @@ public class AuthenticationManager : IAuthenticationManager, IDisposable
                     // The lambda builds a new request on each attempt because a sent
                     // HttpRequestMessage cannot be sent again; all attempts share the one content
                     // object.
-                    HttpResponseMessage response1 = await Policies.TooManyRequestsRetryPolicy.ExecuteAsync(() =>
+                    using HttpResponseMessage response1 = await Policies.TooManyRequestsRetryPolicy.ExecuteAsync(() =>
                     {
                         HttpRequestMessage req = new()
                         {
@@ -195,9 +195,6 @@ public class AuthenticationManager : IAuthenticationManager, IDisposable
                     if (!response1.IsSuccessStatusCode)
                     {
                         _logger.LogDebug("Unsuccessful request to retrieve the access token. Found status code: {statusCode}", response1.StatusCode);
-                        _performanceMetrics.WithMetric(MetricsConstants.AuthFailuresCount, () =>
-                        {
-                        });
 
                         // A 409 drops the stored connector id, so the next request is built from
                         // whatever GetCloudConnectorId returns without it.
@@ -224,6 +221,7 @@ public class AuthenticationManager : IAuthenticationManager, IDisposable
                 }
                 catch (Exception e)
                 {
+                    // Every failed request is counted here, once.
                     _logger.LogError(e, "Error deserializing authentication response");
                     _performanceMetrics.WithMetric(MetricsConstants.AuthFailuresCount, () =>
                     {

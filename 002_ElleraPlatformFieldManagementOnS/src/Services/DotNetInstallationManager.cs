@@ -94,11 +94,12 @@ public class DotNetInstallationManager(
 
                     await _fileDownloader.DownloadComponentsAsync(componentsToInstall, false, cancellationToken).ConfigureAwait(false);
 
-                    // A failed download only logs a warning and does not set error, so the call
-                    // can still return true.
+                    // A failed download marks the result as failed, and the remaining components
+                    // are still attempted.
                     if (componentsToInstall.Count(localComponent => localComponent.File != null) != 1)
                     {
                         _logger.LogWarning("Skipped installing Microsoft .NET \"{name}\" v{version} as download failed", component.Name, component.Version);
+                        error = true;
                         continue;
                     }
 
@@ -122,7 +123,7 @@ public class DotNetInstallationManager(
             _logger.LogInformation("Use Microsoft Windows Update to update already installed versions of the Microsoft .NET runtimes");
         }
 
-        // True means no component threw; skipped or failed downloads still count as success.
+        // True means no component threw or failed to download; skipped components count as success.
         return !error;
     }
 }

@@ -980,6 +980,17 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             );
         }
 
+        /// <summary>
+        ///     Logs each line of a redirected <paramref name="stream" /> of <paramref name="process" /> until it ends.
+        /// </summary>
+        private async Task LogProcessStreamAsync(IProcess process, StreamReader stream, bool error = false)
+        {
+            while (await stream.ReadLineAsync().ConfigureAwait(false) is { } line)
+            {
+                LogProcessData(process, line, error);
+            }
+        }
+
         private void LogUpdateResult(Version newVersion, Version? oldVersion, bool result)
         {
             // The values become scope properties, which are the custom dimensions of the update
@@ -1118,15 +1129,18 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             ) => LogProcessData(sender as IProcess, args.Data);
 
             process.Start();
-            // BeginOutputReadLine and BeginErrorReadLine are never called, so the DataReceived
-            // handlers do not fire as written.
+            // IProcess has no BeginOutputReadLine or BeginErrorReadLine, so the DataReceived
+            // handlers do not fire; both redirected streams are read and logged here while the
+            // process runs, so that neither pipe fills and blocks it.
+            _ = LogProcessStreamAsync(process, process.StandardError, true);
+            _ = LogProcessStreamAsync(process, process.StandardOutput);
             process.WaitForExit((int)InstallationTimeout.TotalMilliseconds);
 
             if (!process.HasExited)
             {
-                // Reading ExitCode right after Kill can throw if the process has not yet exited.
-                // That exception propagates to the caller's catch.
+                // The killed process is waited for, so that its exit code can be read.
                 process.Kill();
+                process.WaitForExit(Timeout.Infinite);
                 _logger.LogError(
                     "Process \"{file}\" with arguments \"{arguments}\" killed as it exceeded timeout of {timeout}. Exit code [{code}]",
                     process.StartInfo.FileName,

@@ -95,6 +95,9 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 {
                     //if we can't parse the lockfile, delete it and allow the lock to proceed
                     _logger.LogDebug(e, "Lock file does not contain valid JSON");
+                    // A caller's stream is left open, as the caller rewrites the file through it.
+                    if (existingStream != null)
+                        return true;
                     // The stream is disposed before the delete because the file cannot be deleted
                     // while this exclusive handle is open.
                     await lockFileStream.DisposeAsync().ConfigureAwait(false);

@@ -243,14 +243,15 @@ public class OneTimeActionRunner : IOneTimeActionRunner
 
         await process.StartAsync(linkedCancellation.Token).ConfigureAwait(false);
 
-        await process.WaitForExitAsync(linkedCancellation.Token).ConfigureAwait(false);
+        await process.WaitForExitAsync(linkedCancellation.Token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
-        // WaitForExitAsync throws on cancellation instead of returning, so this branch is reached
-        // only if the wait ends while the process is still running.
+        // On cancellation the wait returns with the process still running: it is killed, and the
+        // cancellation goes on to the caller, so no exit code is recorded.
         if (!process.HasExited)
         {
             _logger.LogWarning("\"{executable}\" launched with arguments \"{arguments}\" timed out.", executable.FullName, arguments);
             process.Kill();
+            linkedCancellation.Token.ThrowIfCancellationRequested();
         }
 
         _logger.Log(process.ExitCode == 0 ? LogLevel.Debug : LogLevel.Error,
@@ -273,10 +274,11 @@ public class OneTimeActionRunner : IOneTimeActionRunner
         oneTimeActionSemaphore.WaitOne();
 
         // Only the process that created the semaphore runs the action. A later process first waits
-        // for the owner to release, then returns without running.
+        // for the owner to release, then releases it in turn and returns without running.
         if (!hasOwnership)
         {
             _logger.LogDebug("Not running one-time action [{id}] as it is being executed by another process.", oneTimeAction.Id);
+            oneTimeActionSemaphore.Release();
             return;
         }
 
@@ -287,6 +289,7 @@ public class OneTimeActionRunner : IOneTimeActionRunner
         if (!CanOneTimeActionBeRun(oneTimeAction))
         {
             _logger.LogDebug("An attempt was made to run one-time action [{id}] but it has already been run or cannot be run.", oneTimeAction.Id);
+            oneTimeActionSemaphore.Release();
             return;
         }
 
@@ -315,7 +318,7 @@ public class OneTimeActionRunner : IOneTimeActionRunner
         }
         finally
         {
-            // Only the owner holds the semaphore, so only the owner releases it.
+            // Only the owner gets this far; a later process released the semaphore above.
             if (hasOwnership)
                 oneTimeActionSemaphore.Release();
         }

@@ -243,6 +243,10 @@ public class ScheduledTaskManager : IScheduledTaskManager
             return null;
         }
 
+        // The folder came from EnsureTaskFolderExists and is owned here, so it is released on every
+        // path, a failed creation too. The returned task is left to the caller.
+        using var ownedFolder = folder;
+
         // A failed lookup counts as "task absent" and leads to creating the task, not to an error.
         try
         {
@@ -267,6 +271,7 @@ public class ScheduledTaskManager : IScheduledTaskManager
                 maintenanceTask.Name, maintenanceTask.Definition.RegistrationInfo.Version, maintenanceTask.Folder.Path, _maintenanceScheduledTaskVersion);
             // New task version needed, so delete the old task and create a new task with the new version
             DeleteFieldMaintenanceTask();
+            maintenanceTask.Dispose();
             maintenanceTask = CreateFieldMaintenanceTask(folder);
         }
         else
@@ -274,9 +279,6 @@ public class ScheduledTaskManager : IScheduledTaskManager
             maintenanceTask = CreateFieldMaintenanceTask(folder);
         }
 
-        // The folder came from EnsureTaskFolderExists and is owned here, so it is released after
-        // use. The returned task is left to the caller.
-        folder?.Dispose();
         return maintenanceTask;
     }
 

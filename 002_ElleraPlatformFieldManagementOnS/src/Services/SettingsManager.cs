@@ -70,9 +70,9 @@ public class SettingsManager : Interfaces.ISettingsManager
 	{
 		try
 		{
-			// This opens the default registry view, while the other accessors pick the 64- or
-			// 32-bit view explicitly, so the key reached here can differ on a 64-bit machine.
-			using var baseKey = _registryAccessor.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+			// The view follows the OS bitness, as in the other accessors, so a 32-bit process on a
+			// 64-bit machine clears the id where GetCloudConnectorId reads it.
+			using var baseKey = _registryAccessor.OpenBaseKey(RegistryHive.LocalMachine, _environmentInformationRetriever.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
 			using var cloudConnectorRegistryKey = baseKey.OpenSubKey(RegistryKeys.CloudConnector, RegistryKeyPermissionCheck.ReadWriteSubTree);
 			if (cloudConnectorRegistryKey == null)
 			{

@@ -326,13 +326,16 @@ public class UninstallManager : IUninstallManager
             await process.StartAsync(linkedCancellation.Token)
                 .ConfigureAwait(false);
             await process.WaitForExitAsync(linkedCancellation.Token)
-                .ConfigureAwait(false);
+                .ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
             // The process is killed here when it reports not having exited after the wait.
             if (!process.HasExited)
             {
-                // If the uninstall timed out, the process will not have exited.
+                // If the uninstall timed out or was cancelled, the process will not have exited.
+                // Once killed it is waited for, so that its exit code can be read.
                 process.Kill();
+                await process.WaitForExitAsync(CancellationToken.None)
+                    .ConfigureAwait(false);
                 _logger.LogWarning(
                     "Process \"{file}\" with arguments \"{arguments}\" killed as it exceeded timeout of {timeout}. Exit code [{code}]",
                     process.StartInfo.FileName,
@@ -679,6 +682,9 @@ public class UninstallManager : IUninstallManager
             var successCount = 0;
             var subKeyCount = 0;
             var result = true;
+            // The prefix ends with a separator, so a sibling folder whose name begins with the
+            // program folder's name does not match.
+            var programFolderPrefix = _fileSystemAccessor.Path.TrimEndingDirectorySeparator(programFolder.FullName) + _fileSystemAccessor.Path.DirectorySeparatorChar;
 
             foreach (var componentName in componentsKey.GetSubKeyNames())
             {
@@ -693,10 +699,10 @@ public class UninstallManager : IUninstallManager
                 {
                     // Non-string values, empty strings and paths outside the program folder are
                     // skipped; the prefix check uses the default culture-sensitive StartsWith on
-                    // the full folder path.
+                    // the full folder path and its separator.
                     if (componentSubKey.GetValue(valueName) is not string componentValue ||
                         string.IsNullOrEmpty(componentValue) ||
-                        !componentValue.StartsWith(programFolder.FullName))
+                        !componentValue.StartsWith(programFolderPrefix))
                     {
                         continue;
                     }
