@@ -68,6 +68,12 @@ namespace Light.GuardClauses
                 ? parameter
                 : throw new ArgumentOutOfRangeException(parameterName, parameter, message ?? $"{parameterName} must be greater than {boundary}.");
 
+        public static T MustBeGreaterThanOrEqualTo<T>(this T parameter, T boundary, [CallerArgumentExpression(nameof(parameter))] string? parameterName = null, string? message = null)
+            where T : IComparable<T> =>
+            parameter.CompareTo(boundary) >= 0
+                ? parameter
+                : throw new ArgumentOutOfRangeException(parameterName, parameter, message ?? $"{parameterName} must be greater than or equal to {boundary}.");
+
         public static T MustBeLessThan<T>(this T parameter, T boundary, [CallerArgumentExpression(nameof(parameter))] string? parameterName = null, string? message = null)
             where T : IComparable<T> =>
             parameter.CompareTo(boundary) < 0

@@ -50,6 +50,10 @@ public sealed class ProcessWrapper : IProcess
         return process;
     }
 
+    public void BeginErrorReadLine() => _process.BeginErrorReadLine();
+
+    public void BeginOutputReadLine() => _process.BeginOutputReadLine();
+
     public bool Start() => _process.Start();
 
     public Task StartAsync(CancellationToken cancellationToken)

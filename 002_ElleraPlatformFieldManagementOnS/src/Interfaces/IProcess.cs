@@ -25,6 +25,10 @@ public interface IProcess : IDisposable
 
 	event DataReceivedEventHandler? OutputDataReceived;
 
+	void BeginErrorReadLine();
+
+	void BeginOutputReadLine();
+
 	bool Start();
 
 	Task StartAsync(CancellationToken cancellationToken);

@@ -168,7 +168,7 @@ public class DotNetRuntimeManager : IDotNetRuntimeManager
             // yields null rather than false.
             version
                 .MustBeLessThan(new Version(5, 0, 0))
-                .MustBeGreaterThan(new Version(4, 5));
+                .MustBeGreaterThanOrEqualTo(new Version(4, 5));
 
             #region Query the registry to find the Registry Key with the largest Release ID
 
@@ -378,18 +378,25 @@ public class DotNetRuntimeManager : IDotNetRuntimeManager
         // Starting uses only the caller's token; the timeout applies from the reads onward.
         await process.StartAsync(cancellationToken).ConfigureAwait(false);
 
-        // Standard error is read completely before standard output, so output must stay small
-        // enough not to fill its pipe meanwhile.
-        var standardError = await process.StandardError.ReadToEndAsync(linkedCancellation.Token).ConfigureAwait(false);
-        var standardOutput = await process.StandardOutput.ReadToEndAsync(linkedCancellation.Token).ConfigureAwait(false);
-
-        await process.WaitForExitAsync(linkedCancellation.Token).ConfigureAwait(false);
-
-        // After a timeout WaitForExitAsync throws, so this kill runs only when the wait returned
-        // without the process having exited.
-        if (!process.HasExited)
+        // Both streams are read at once, so a command that fills one pipe is not left blocked
+        // while the other is read. A command still running when the reads or the wait throw is
+        // killed.
+        string standardError;
+        string standardOutput;
+        try
         {
-            process.Kill();
+            var standardErrorTask = process.StandardError.ReadToEndAsync(linkedCancellation.Token);
+            standardOutput = await process.StandardOutput.ReadToEndAsync(linkedCancellation.Token).ConfigureAwait(false);
+            standardError = await standardErrorTask.ConfigureAwait(false);
+
+            await process.WaitForExitAsync(linkedCancellation.Token).ConfigureAwait(false);
+        }
+        finally
+        {
+            if (!process.HasExited)
+            {
+                process.Kill();
+            }
         }
 
         // Lines are split on the environment's newline and blank lines dropped, so empty output

@@ -980,17 +980,6 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             );
         }
 
-        /// <summary>
-        ///     Logs each line of a redirected <paramref name="stream" /> of <paramref name="process" /> until it ends.
-        /// </summary>
-        private async Task LogProcessStreamAsync(IProcess process, StreamReader stream, bool error = false)
-        {
-            while (await stream.ReadLineAsync().ConfigureAwait(false) is { } line)
-            {
-                LogProcessData(process, line, error);
-            }
-        }
-
         private void LogUpdateResult(Version newVersion, Version? oldVersion, bool result)
         {
             // The values become scope properties, which are the custom dimensions of the update
@@ -1129,18 +1118,18 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             ) => LogProcessData(sender as IProcess, args.Data);
 
             process.Start();
-            // IProcess has no BeginOutputReadLine or BeginErrorReadLine, so the DataReceived
-            // handlers do not fire; both redirected streams are read and logged here while the
-            // process runs, so that neither pipe fills and blocks it.
-            _ = LogProcessStreamAsync(process, process.StandardError, true);
-            _ = LogProcessStreamAsync(process, process.StandardOutput);
+            // Both redirected streams are read while the process runs, through the DataReceived
+            // handlers, so that neither pipe fills and blocks it.
+            process.BeginErrorReadLine();
+            process.BeginOutputReadLine();
             process.WaitForExit((int)InstallationTimeout.TotalMilliseconds);
 
             if (!process.HasExited)
             {
-                // The killed process is waited for, so that its exit code can be read.
+                // The killed process is waited for, so that its exit code can be read; the wait is
+                // bounded, so it does not also wait for a pipe that another process still holds.
                 process.Kill();
-                process.WaitForExit(Timeout.Infinite);
+                process.WaitForExit((int)InstallationTimeout.TotalMilliseconds);
                 _logger.LogError(
                     "Process \"{file}\" with arguments \"{arguments}\" killed as it exceeded timeout of {timeout}. Exit code [{code}]",
                     process.StartInfo.FileName,

@@ -355,7 +355,8 @@ public class OneTimeActionRunner : IOneTimeActionRunner
                     $"The {configuration.Name} ({configuration.Code}) version {configuration.Version} executable \"{executable.FullName}\" could not have its signature verified so not starting the process.");
 
             // Loop through all one-time actions and run.
-            foreach (var oneTimeAction in oneTimeActionsToRun.OrderBy(oneTimeAction => oneTimeAction.Id))
+            // Once the service is stopping, no further action is started.
+            foreach (var oneTimeAction in oneTimeActionsToRun.OrderBy(oneTimeAction => oneTimeAction.Id).TakeWhile(_ => !stoppingToken.IsCancellationRequested))
                 try
                 {
                     // A component with no version is recorded as "0.0".

@@ -325,6 +325,8 @@ public class UninstallManager : IUninstallManager
             using var linkedCancellation = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, timeoutCancellation.Token);
             await process.StartAsync(linkedCancellation.Token)
                 .ConfigureAwait(false);
+            process.BeginErrorReadLine();
+            process.BeginOutputReadLine();
             await process.WaitForExitAsync(linkedCancellation.Token)
                 .ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
@@ -332,10 +334,10 @@ public class UninstallManager : IUninstallManager
             if (!process.HasExited)
             {
                 // If the uninstall timed out or was cancelled, the process will not have exited.
-                // Once killed it is waited for, so that its exit code can be read.
+                // Once killed it is waited for, so that its exit code can be read; the wait is
+                // bounded, so it does not also wait for a pipe that another process still holds.
                 process.Kill();
-                await process.WaitForExitAsync(CancellationToken.None)
-                    .ConfigureAwait(false);
+                process.WaitForExit((int)Constants.Installation.UninstallTimeout.TotalMilliseconds);
                 _logger.LogWarning(
                     "Process \"{file}\" with arguments \"{arguments}\" killed as it exceeded timeout of {timeout}. Exit code [{code}]",
                     process.StartInfo.FileName,
