@@ -440,8 +440,8 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
             // Localhost is always tried first. Registry-derived servers are appended only when not
             // already in the list.
             var premierSqlServers = new List<string> { _localHostSqlServer };
-            AddPremierServersToList("32", premierSqlServers, deviceState);
-            AddPremierServersToList("64", premierSqlServers, deviceState);
+            AddPremierServersToList(DeviceStateGroupNames.x86, premierSqlServers, deviceState);
+            AddPremierServersToList(DeviceStateGroupNames.x64, premierSqlServers, deviceState);
 
             if (Logger.IsEnabled(LogLevel.Trace))
             {
@@ -620,11 +620,10 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
         try
         {
             using IRegistryKey hklm = Registry.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-            var baseKey = Common.Constants.RegistryKeys.OneTimeActionsLog;
-            using var key = hklm.OpenSubKey(baseKey);
+            using var key = hklm.OpenSubKey(Common.Constants.RegistryKeys.OneTimeActionsLog);
             var subKeyNames = key?.GetSubKeyNames();
 
-            string[] keySubKeyNames = ["Arguments", "DateTimeActionRun", "Executable", "ExitCode", "Version", "ActionRunnerVersion"];
+            string[] valueNames = ["Arguments", "DateTimeActionRun", "Executable", "ExitCode", "Version", "ActionRunnerVersion"];
 
             // If the log key is absent, nothing is added and no error is recorded.
             if (subKeyNames == null)
@@ -635,7 +634,7 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
             foreach (var subKeyName in subKeyNames)
             {
                 var registryQuery = new RegistryQuery($"{Common.Constants.RegistryKeys.OneTimeActionsLog}\\{subKeyName}",
-                    keySubKeyNames, RegistryView.Default,
+                    valueNames, RegistryView.Default,
                     RegistryHive.LocalMachine, new[] { DeviceStateGroupNames.OneTimeActionLogs, subKeyName });
                 PopulateRegistryQuery(deviceState, registryQuery, false, true, true);
             }
@@ -797,7 +796,7 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
             using var key = hklm.OpenSubKey(Common.Constants.RegistryKeys.NetworkSignaturesPath);
             var subKeyNames = key?.GetSubKeyNames();
 
-            var keySubKeyNames = new[] { "DefaultGatewayMac", "ProfileGuid", "DnsSuffix" };
+            var valueNames = new[] { "DefaultGatewayMac", "ProfileGuid", "DnsSuffix" };
 
             // If the key is absent, nothing is added and no error is recorded.
             if (subKeyNames == null)
@@ -807,7 +806,7 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
 
             foreach (var subKeyName in subKeyNames)
             {
-                var registryQuery = new RegistryQuery($"{Common.Constants.RegistryKeys.NetworkSignaturesPath}\\{subKeyName}", keySubKeyNames,
+                var registryQuery = new RegistryQuery($"{Common.Constants.RegistryKeys.NetworkSignaturesPath}\\{subKeyName}", valueNames,
                     RegistryView.Default, RegistryHive.LocalMachine, new[] { DeviceStateGroupNames.NetworkSignatures, subKeyName });
                 PopulateRegistryQuery(deviceState, registryQuery, false, true, true);
             }
@@ -821,8 +820,8 @@ public class DeviceStateManager : BaseReportManager, IDeviceStateManager
     private List<string> GetPremierServers(JObject deviceState)
     {
         var premierSqlServers = new List<string> { _localHostSqlServer };
-        AddPremierServersToList("32", premierSqlServers, deviceState);
-        AddPremierServersToList("64", premierSqlServers, deviceState);
+        AddPremierServersToList(DeviceStateGroupNames.x86, premierSqlServers, deviceState);
+        AddPremierServersToList(DeviceStateGroupNames.x64, premierSqlServers, deviceState);
 
         return premierSqlServers;
     }
