@@ -91,7 +91,7 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
         var stopWatch = Stopwatch.StartNew();
 
         // Determine if a cached version of the report exists and is still viable
-        if (cache && MemoryCache.TryGetValue(string.Format(_cacheKey), out JObject? diagnosticReport) && diagnosticReport != null)
+        if (cache && MemoryCache.TryGetValue(_cacheKey, out JObject? diagnosticReport) && diagnosticReport != null)
         {
             Logger.LogTrace("Returning cached diagnostic report");
 
@@ -146,7 +146,7 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
             // it is read.
             var absoluteExpiration = LazyConfigurator.GetFieldConfigurationSetting<TimeSpan>(ControllerConfigurationKeys.DiagnosticReportCacheDuration);
 
-            MemoryCache.Set(string.Format(_cacheKey), diagnosticReport, absoluteExpiration);
+            MemoryCache.Set(_cacheKey, diagnosticReport, absoluteExpiration);
         }
 
         return diagnosticReport;
@@ -188,7 +188,7 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
 
                     // Merge appends, so a certificate found in several stores or locations is
                     // listed once per store.
-                    certJArray.Merge(new JArray(bpCertCollection.Select(cert => cert.Subject.ToString())));
+                    certJArray.Merge(new JArray(bpCertCollection.Select(cert => cert.Subject)));
                 }
             }
 
@@ -320,8 +320,7 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
         try
         {
             using var ping = new Ping();
-            // PingTimeout is in milliseconds here. ICMP is often blocked, so false does not mean
-            // HTTP to the host will fail.
+            // ICMP is often blocked, so false does not mean HTTP to the host will fail.
             var reply = await ping.SendPingAsync(requestUri.Host, PingTimeout, null, null, stoppingToken).ConfigureAwait(false);
 
             endPoint[DiagnosticReportGroupNames.CanPingSiteHost] = reply.Status == IPStatus.Success;
@@ -334,9 +333,8 @@ public class DiagnosticReportManager : BaseReportManager, IDiagnosticReportManag
 
     private void PopulateFromServiceVersions(JObject diagnosticReport, CancellationToken stoppingToken)
     {
-        // The path is the literal "Services". It only matches while the CIM group name stays the
-        // same.
-        var servicesJToken = diagnosticReport.SelectToken("Services");
+        // This is the group that the services CIM query writes.
+        var servicesJToken = diagnosticReport.SelectToken(DiagnosticReportGroupNames.Services);
 
         if (servicesJToken == null)
         {
