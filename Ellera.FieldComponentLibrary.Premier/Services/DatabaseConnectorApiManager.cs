@@ -299,9 +299,9 @@ public sealed class DatabaseConnectorApiManager
     {
         // Host and port are read from the registry settings on every call, so changes to them
         // apply to the next request without building a new instance.
-        var hostname                     = _premierRegistrySettings.GetBpCredsApiHostName(null);
-        var port                         = _premierRegistrySettings.GetBpCredsApiPort();
-        var uriBuilder       = new UriBuilder
+        var hostname = _premierRegistrySettings.GetBpCredsApiHostName();
+        var port = _premierRegistrySettings.GetBpCredsApiPort();
+        var uriBuilder = new UriBuilder
         {
             Host   = string.IsNullOrWhiteSpace(hostname) ? "localhost" : hostname,
             Path   = relativeUri ?? string.Empty,
