@@ -14,11 +14,6 @@ using Light.GuardClauses;
 using Microsoft.Win32;
 using Serilog;
 using ILogger = Serilog.ILogger;
-using Convert = System.Convert;
-using Exception = System.Exception;
-using Environment = System.Environment;
-using DateTime = System.DateTime;
-using Guid = System.Guid;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;
 
