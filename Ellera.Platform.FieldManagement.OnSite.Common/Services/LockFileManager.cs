@@ -67,7 +67,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                     // FileShare.None makes the open exclusive, so a second process gets an
                     // IOException, which means the lock cannot be taken now.
                     lockFileStream = existingStream ?? _fileAccessRetryPolicy.Execute(() => 
-                        (FileSystemStream)_fileSystemAccessor.File.Open(lockFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None));
+                        _fileSystemAccessor.File.Open(lockFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None));
                 }
                 catch (IOException e)
                 {
