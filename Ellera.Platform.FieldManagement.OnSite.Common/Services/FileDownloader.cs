@@ -193,14 +193,14 @@ public class FileDownloader : IFileDownloader, IDisposable
         // HTTP errors and JSON that does not match T throw to the caller. A null result comes only
         // from a body that deserializes to null, such as the text "null".
         var response = await _httpClient.GetStringAsync(sourceUrl, stoppingToken).ConfigureAwait(false);
-        var obj = JsonConvert.DeserializeObject<T>(response, Defaults.JsonSerializerSettings);
+        var deserializedObject = JsonConvert.DeserializeObject<T>(response, Defaults.JsonSerializerSettings);
 
-        if (obj != null)
+        if (deserializedObject != null)
             _logger.LogTrace("Successfully downloaded file from {url}.", sourceUrl);
         else
             _logger.LogError("Error downloading file from {url}.", sourceUrl);
 
-        return obj;
+        return deserializedObject;
     }
 
     /// <summary>
