@@ -4,7 +4,6 @@ using System.Runtime.Versioning;
 using SmartAssembly.Attributes;
 using Ellera.Platform.FieldManagement.OnSite.Common.Abstractions;
 using Ellera.Platform.FieldManagement.OnSite.Common.Interfaces;
-using ProcessWrapper = Ellera.Platform.FieldManagement.OnSite.Common.Abstractions.ProcessWrapper;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Services;
 
