@@ -39,9 +39,9 @@ public class EventLogEntryExtractor : IEventLogEntryExtractor
         return eventList;
     }
 
-    private static void ExtractEvents(EventLogQuery applicationQuery, ICollection<string> eventList, string eventSourceFilterPrefix)
+    private static void ExtractEvents(EventLogQuery query, ICollection<string> eventList, string eventSourceFilterPrefix)
     {
-        using (var logReader = new EventLogReader(applicationQuery))
+        using (var logReader = new EventLogReader(query))
         {
             EventRecord entry = null;
             do
