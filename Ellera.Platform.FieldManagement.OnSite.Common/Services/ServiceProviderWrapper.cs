@@ -13,10 +13,8 @@ public class ServiceProviderWrapper : IServiceProviderWrapper
     {
         // SingleOrDefault returns null when no service has this name. The match is exact and
         // case-sensitive on ServiceName.
-        ServiceController? serviceController = ServiceController.GetServices()
+        return ServiceController.GetServices()
             .SingleOrDefault(controller => controller.ServiceName == serviceName);
-
-        return serviceController;
     }
 
     public ServiceControllerStatus GetServiceStatus(ServiceController serviceController)
