@@ -20,7 +20,6 @@ using SmartAssembly.Attributes;
 using ApplicationInsightsCustomDimensionConstants = Ellera.Platform.FieldManagement.OnSite.Common.Constants.ApplicationInsightsCustomDimensionConstants;
 using ApplicationInsightsMessageConstants = Ellera.Platform.FieldManagement.OnSite.Common.Constants.ApplicationInsightsMessageConstants;
 using SoftwarePackageTypeCodes = Ellera.Platform.FieldManagement.Models.Constants.SoftwarePackageTypeCodes;
-using TimeProviders = System.TimeProvider;
 
 namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
 {
@@ -37,7 +36,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
         private readonly IProcessFactory _processCreator;
         private readonly IRegistry _registryAccessor;
         private readonly ISignatureVerifier _signatureVerifier;
-        private readonly TimeProviders _timeProvider;
+        private readonly TimeProvider _timeProvider;
 
         private readonly string _logFileTemplate = "Installs_{0:yyyyMMdd}.log";
         private long _isInstallInProgress;
@@ -53,7 +52,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             IProcessFactory processCreator,
             IRegistry registryAccessor,
             ISignatureVerifier signatureVerifier,
-            TimeProviders timeProviders
+            TimeProvider timeProvider
         )
         {
             _directoryRetriever = directoryRetriever.MustNotBeNull();
@@ -64,7 +63,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             _processCreator = processCreator.MustNotBeNull();
             _registryAccessor = registryAccessor.MustNotBeNull();
             _signatureVerifier = signatureVerifier.MustNotBeNull();
-            _timeProvider = timeProviders.MustNotBeNull();
+            _timeProvider = timeProvider.MustNotBeNull();
 
             var msiExecFolder = _directoryRetriever.GetSpecialDirectory(Environment.SpecialFolder.System);
             _msiExec = _fileAssistant.GetFile(msiExecFolder, "msiexec.exe");
