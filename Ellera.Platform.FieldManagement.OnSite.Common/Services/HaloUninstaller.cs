@@ -56,8 +56,8 @@ public class HaloUninstaller : IHaloUninstaller
 
             // Registration is judged only by whether the encrypted subscription key value exists.
             // Its contents are never read.
-            var doesHaloRegistyKeyExist = DoesHaloEncryptionKeyExist();
-            if (doesHaloRegistyKeyExist)
+            var doesHaloRegistryKeyExist = DoesHaloEncryptionKeyExist();
+            if (doesHaloRegistryKeyExist)
             {
                 _logger.LogDebug("The Halo Client has successfully registered - it will not be uninstalled.");
                 return true;
