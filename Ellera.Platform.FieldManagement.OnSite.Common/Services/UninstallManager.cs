@@ -116,18 +116,18 @@ public class UninstallManager : IUninstallManager
         // The 64-bit view is opened explicitly, so the x86 uninstall key is reached by its own
         // path rather than by registry redirection.
         using var rootKey = _registryAccessor.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using var uninstallkey = rootKey.OpenSubKey(Constants.RegistryKeys.UninstallX86, false);
+        using var uninstallKey = rootKey.OpenSubKey(Constants.RegistryKeys.UninstallX86, false);
 
-        if (uninstallkey == null)
+        if (uninstallKey == null)
         {
             // The full path for x86 (HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{GUID})
             // does not exist.
             return null;
         }
 
-        foreach (var subKeyName in uninstallkey.GetSubKeyNames())
+        foreach (var subKeyName in uninstallKey.GetSubKeyNames())
         {
-            using var subKey = uninstallkey.OpenSubKey(subKeyName, false);
+            using var subKey = uninstallKey.OpenSubKey(subKeyName, false);
 
             if (subKey == null)
             {
