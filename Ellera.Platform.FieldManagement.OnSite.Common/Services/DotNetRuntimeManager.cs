@@ -254,13 +254,11 @@ public class DotNetRuntimeManager : IDotNetRuntimeManager
 
         // Only the major version must match, so a required 8.0.0 is satisfied by any installed 8.x
         // of the same runtime name.
-        var any = runtimes.Any(
+        return runtimes.Any(
             runtime => runtime.Name
                            .Equals(runtimeName, StringComparisonType.InvariantCultureIgnoreCase) &&
                        runtime.Version?.Major == version.Major
         );
-
-        return any;
     }
 
     /// <summary>
@@ -309,9 +307,7 @@ public class DotNetRuntimeManager : IDotNetRuntimeManager
         {
             var runtimes = await GetListAsync(cancellationToken).ConfigureAwait(false);
 
-            var isInstalled = IsInstalled(runtimeName, version, runtimes);
-
-            return isInstalled;
+            return IsInstalled(runtimeName, version, runtimes);
         }
         catch (System.ComponentModel.Win32Exception ex)
         {
