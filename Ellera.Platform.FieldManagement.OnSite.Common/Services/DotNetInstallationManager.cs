@@ -56,7 +56,7 @@ public class DotNetInstallationManager(
         {
             // If listing fails, runtimes stays an empty list, so each IsInstalled check below runs
             // against no known runtimes.
-            runtimes = (await _dotNetRuntimeManager.GetListAsync(cancellationToken).ConfigureAwait(false))!;
+            runtimes = await _dotNetRuntimeManager.GetListAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
