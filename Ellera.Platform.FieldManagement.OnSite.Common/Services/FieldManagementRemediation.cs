@@ -332,8 +332,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 // The configuration is stored in a field because the private helpers read
                 // _cachedFieldConfiguration rather than taking it as a parameter. It must be set
                 // before any of them run.
-                var cachedFieldConfiguration = await GetFieldConfigurationAsync(stoppingToken).ConfigureAwait(false);
-                _cachedFieldConfiguration = cachedFieldConfiguration;
+                _cachedFieldConfiguration = await GetFieldConfigurationAsync(stoppingToken).ConfigureAwait(false);
 
                 // A failed stop does not end the run; remediation continues and the outcome is
                 // only logged. When remediateFieldManagement is false, only the scheduled task is
