@@ -194,7 +194,7 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
                 // A dependency code that no component in the list carries is treated as a broken
                 // configuration. The exception stops the whole calculation instead of returning a
                 // partial list.
-                Component dependencyComponent = allComponents.FirstOrDefault(dependencyComponent => dependencyComponent.Code == dependency)
+                Component dependencyComponent = allComponents.FirstOrDefault(component => component.Code == dependency)
                     ?? throw new InvalidOperationException(
                            $"Field configuration dependency \"{dependency}\" for {localComponent} does not exist"
                        );
