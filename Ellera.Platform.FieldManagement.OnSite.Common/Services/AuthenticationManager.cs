@@ -169,7 +169,7 @@ public class AuthenticationManager : IAuthenticationManager, IDisposable
                     // The lambda builds a new request on each attempt because a sent
                     // HttpRequestMessage cannot be sent again; all attempts share the one content
                     // object.
-                    using HttpResponseMessage response1 = await Policies.TooManyRequestsRetryPolicy.ExecuteAsync(() =>
+                    using HttpResponseMessage httpResponse = await Policies.TooManyRequestsRetryPolicy.ExecuteAsync(() =>
                     {
                         HttpRequestMessage req = new()
                         {
@@ -180,25 +180,25 @@ public class AuthenticationManager : IAuthenticationManager, IDisposable
                         return httpClient.SendAsync(req, CancellationToken.None);
                     });
 
-                    string content = await response1.Content.ReadAsStringAsync(cancellationToken);
+                    string content = await httpResponse.Content.ReadAsStringAsync(cancellationToken);
 
                     // A 503 records the Retry-After delta so later non-forced calls throw until it
                     // passes. The header and its delta are assumed present; a reply without them
                     // throws here and still ends in the catch below.
-                    if (response1.StatusCode == HttpStatusCode.ServiceUnavailable)
+                    if (httpResponse.StatusCode == HttpStatusCode.ServiceUnavailable)
                     {
                         //Extract retry-after-header
-                        _tokenRequestNotBeforeDate = _timeProvider.GetUtcNow().Add(response1.Headers.RetryAfter!.Delta!.Value);
+                        _tokenRequestNotBeforeDate = _timeProvider.GetUtcNow().Add(httpResponse.Headers.RetryAfter!.Delta!.Value);
                         throw new Exception(content);
                     }
 
-                    if (!response1.IsSuccessStatusCode)
+                    if (!httpResponse.IsSuccessStatusCode)
                     {
-                        _logger.LogDebug("Unsuccessful request to retrieve the access token. Found status code: {statusCode}", response1.StatusCode);
+                        _logger.LogDebug("Unsuccessful request to retrieve the access token. Found status code: {statusCode}", httpResponse.StatusCode);
 
                         // A 409 drops the stored connector id, so the next request is built from
                         // whatever GetCloudConnectorId returns without it.
-                        if (response1.StatusCode == HttpStatusCode.Conflict)
+                        if (httpResponse.StatusCode == HttpStatusCode.Conflict)
                         {
                             //clear cached cloudConnectorId
                             _logger.LogDebug("The device will recycle its cloudConnectorId and re-register itself with the cloud on next authentication attempt.");
@@ -206,7 +206,7 @@ public class AuthenticationManager : IAuthenticationManager, IDisposable
                         }
 
                         // So that 401 and 403 are not retried by the policy adding authorization header
-                        if (response1.StatusCode is (HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden))
+                        if (httpResponse.StatusCode is (HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden))
                         {
                             throw new AuthenticationException(content);
                         }
@@ -216,7 +216,7 @@ public class AuthenticationManager : IAuthenticationManager, IDisposable
 
                     // The body is read a second time; this works only while the response content
                     // stays buffered after the first read.
-                    string responseContent = await response1.Content.ReadAsStringAsync(cancellationToken);
+                    string responseContent = await httpResponse.Content.ReadAsStringAsync(cancellationToken);
                     response = JsonConvert.DeserializeObject<TokenResponse>(responseContent, Defaults.JsonSerializerSettings);
                 }
                 catch (Exception e)
