@@ -33,7 +33,7 @@ public class FieldConfigurationManager : IFieldConfigurationManager
         Func<IFileDownloader> fileDownloaderFactory,
         IFieldManagementApiManager fieldManagementApiManager,
         ILazyConfigurationProvider<FieldConfiguration> lazyFieldConfigurationProvider,
-        ILoggerConfigurator loggerConfiguration,
+        ILoggerConfigurator loggerConfigurator,
         ILogger<FieldConfigurationManager> logger,
         ApplicationContext applicationContext,
         ILazyConfigurationProvider<List<ConfigurationSetting>> lazyConfigSettingProvider,
@@ -45,7 +45,7 @@ public class FieldConfigurationManager : IFieldConfigurationManager
         _fileDownloaderFactory = fileDownloaderFactory.MustNotBeNull();
         _fieldManagementApiManager = fieldManagementApiManager.MustNotBeNull();
         _lazyFieldConfigurationProvider = lazyFieldConfigurationProvider.MustNotBeNull();
-        _loggerConfigurator = loggerConfiguration.MustNotBeNull();
+        _loggerConfigurator = loggerConfigurator.MustNotBeNull();
         _logger = logger.MustNotBeNull();
         _configurationSettingsStoreUpdate = configurationSettingsStoreUpdate.MustNotBeNull();
     }
