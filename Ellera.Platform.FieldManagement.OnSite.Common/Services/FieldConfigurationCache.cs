@@ -85,9 +85,8 @@ public class FieldConfigurationCache : IFieldConfigurationCache
 
     private string GetFieldConfigurationFullPathAndFilename()
     {
-        var fileInfo = _directoryRetriever.GetConfigsDirectory();
-        var fullpath = _fileSystemAccessor.Path.Combine(fileInfo.FullName, _fileName);
-        return fullpath;
+        var configsDirectory = _directoryRetriever.GetConfigsDirectory();
+        return _fileSystemAccessor.Path.Combine(configsDirectory.FullName, _fileName);
     }
 
     public async Task StoreCachedFieldConfigurationAsync(FieldConfiguration fieldConfiguration, CancellationToken stoppingToken)
