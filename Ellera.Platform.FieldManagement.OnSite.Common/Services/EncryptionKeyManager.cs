@@ -203,13 +203,11 @@ public class EncryptionKeyManager : IEncryptionKeyManager, IDisposable
 
                 // Decryption needs the same entropy and the same Windows user that protected the
                 // key; otherwise it throws and null is returned.
-                var bytes = System.Security.Cryptography.ProtectedData.Unprotect(
+                decryptedValue = System.Security.Cryptography.ProtectedData.Unprotect(
                     _encryptedResilientFileEncryptionKey!,
                     resilientFileEntropy,
                     System.Security.Cryptography.DataProtectionScope.CurrentUser
                 );
-
-                decryptedValue = bytes;
             }
         }
         catch (Exception ex)
