@@ -64,6 +64,8 @@ public sealed class ProcessWrapper : IProcess
 
     public void Kill() => _process.Kill();
 
+    public void WaitForExit() => _process.WaitForExit();
+
     public bool WaitForExit(int milliseconds) => _process.WaitForExit(milliseconds);
 
     public Task WaitForExitAsync(CancellationToken cancellationToken) => _process.WaitForExitAsync(cancellationToken);

@@ -35,6 +35,8 @@ public interface IProcess : IDisposable
 
 	void Kill();
 
+	void WaitForExit();
+
 	bool WaitForExit(int milliseconds);
 
 	Task WaitForExitAsync(CancellationToken cancellationToken);

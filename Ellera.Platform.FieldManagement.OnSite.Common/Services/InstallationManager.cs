@@ -1121,7 +1121,12 @@ namespace Ellera.Platform.FieldManagement.OnSite.Common.Services
             // handlers, so that neither pipe fills and blocks it.
             process.BeginErrorReadLine();
             process.BeginOutputReadLine();
-            process.WaitForExit((int)InstallationTimeout.TotalMilliseconds);
+            if (process.WaitForExit((int)InstallationTimeout.TotalMilliseconds))
+            {
+                // The wait without a timeout returns once the handlers have had all the output, so
+                // none of them runs after the process is disposed.
+                process.WaitForExit();
+            }
 
             if (!process.HasExited)
             {
